@@ -10,8 +10,6 @@ using System.Windows.Forms;
 using NAudio.Wave;
 using AirRadioDemo.Models;
 using AirRadioDemo.Services;
-using AirRadioDemo.Stream;
-using AirRadioStreamControl;
 
 // QUARANO PRO - Studio UI And Broadcast Logic Centered Around The Approved Dashboard, Transport, Graph, Mix Control And Rotator
 namespace AirRadioDemo

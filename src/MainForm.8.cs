@@ -182,7 +182,7 @@ namespace AirRadioDemo
             SaveLibrary();
             // Wait up to 5000 ms for queued saves so the backup includes the library just written.
             store.WaitForPendingSaves(5000);
-            string result = safetyService.CreateBackup(manual: true);
+            string result = safetyService.CreateBackup(force: true);
             if (string.IsNullOrEmpty(result)) MessageBox.Show(this, "Backup could not be created.", "BACKUP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             else MessageBox.Show(this, "Backup saved:\n" + result, "BACKUP", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
@@ -193,7 +193,7 @@ namespace AirRadioDemo
             if (!safetySettings.AutomaticDailyBackup) return;
             // Automatic backups fail silently to the user. Errors go to the runtime log only, and
             // expired backups are pruned only after a successful create.
-            try { safetyService.CreateBackup(manual: false); safetyService.RemoveExpiredBackups(safetySettings.BackupRetentionDays); }
+            try { safetyService.CreateBackup(force: false); safetyService.RemoveExpiredBackups(safetySettings.BackupRetentionDays); }
             catch (Exception ex) { WriteRuntimeLog("AirRadio-backup-error.log", ex); }
         }
 

@@ -149,11 +149,6 @@ public sealed partial class MainForm : Form{
  /// active.
  /// </summary>
  bool AddSingleSpot(string file){ string normalized=MusicImportService.NormalizePath(file); if(spots.Any(s=>string.Equals(MusicImportService.NormalizePath(s.FileName),normalized,StringComparison.OrdinalIgnoreCase)))return false; spots.Add(new SpotItem{Id=spots.Count==0?1:spots.Max(s=>s.Id)+1,Client="SPOT",Title=Path.GetFileNameWithoutExtension(file),FileName=file,Duration="00:00",Active=true}); return true; }
- /// <summary>
- /// Searches all subfolders; the extension match is case-insensitive and mirrors the file dialog
- /// filter.
- /// </summary>
- IEnumerable<string> EnumerateAudioFiles(string folder){ foreach(string f in Directory.EnumerateFiles(folder,"*.*",SearchOption.AllDirectories)){ string e=Path.GetExtension(f).ToLowerInvariant(); if(e==".mp3"||e==".wav"||e==".flac"||e==".aac"||e==".m4a"||e==".ogg"||e==".wma")yield return f; } }
  IEnumerable<Song> SelectedSongs(){ return libraryGrid.SelectedRows.Cast<DataGridViewRow>().OrderBy(r=>r.Index).Select(r=>r.Tag).OfType<Song>(); }
  void RemoveSongs(object sender,EventArgs e){ using(RemoveChoiceForm choice=new RemoveChoiceForm()){ if(choice.ShowDialog(this)!=DialogResult.OK)return; if(choice.Choice=="Track")RemoveSelectedTracks(); if(choice.Choice=="Folder")RemoveSelectedCategory(); } }
  void RemoveFolder(object sender,EventArgs e){
