@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+
+namespace AirRadioDemo.Tests
+{
+    /// <summary>
+    /// Starts MainForm as the program builds it, with the station's files beside the test
+    /// assembly cleared first, and reaches its private members by name.
+    /// </summary>
+    internal static class Station
+    {
+        private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        public static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
+        public static void ClearState()
+        {
+            foreach (string name in new[] { "AirRadioLibrary.xml", "AirRadioLibrary.restore.xml", "QuaraNo.running", "StationLogo.jpg", "QuaraNo.license" })
+                File.Delete(Path.Combine(Folder, name));
+            foreach (string log in Directory.GetFiles(Folder, "AirRadio-*.log")) File.Delete(log);
+            foreach (string folder in new[] { "Backups", "Logs" })
+                if (Directory.Exists(Path.Combine(Folder, folder))) Directory.Delete(Path.Combine(Folder, folder), true);
+        }
+
+        public static MainForm Start()
+        {
+            ClearState();
+            return new MainForm();
+        }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            Type type = target as Type ?? target.GetType();
+            MethodInfo method = type.GetMethods(Members).Single(m => m.Name == name && m.GetParameters().Length == args.Length);
+            try { return method.Invoke(target is Type ? null : target, args); }
+            catch (TargetInvocationException error) { throw error.InnerException; }
+        }
+
+        public static T Get<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, Members).GetValue(target);
+        }
+
+        public static void Set(object target, string name, object value)
+        {
+            target.GetType().GetField(name, Members).SetValue(target, value);
+        }
+
+        /// <summary>
+        /// Writes a 16-bit PCM WAV: silence, then a sine tone, then silence.
+        /// </summary>
+        public static string Tone(string path, double seconds, double frequency, double amplitude = 0.5, int sampleRate = 8000, int channels = 2, double leadSilence = 0, double tailSilence = 0)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            int lead = (int)(leadSilence * sampleRate), body = (int)(seconds * sampleRate), tail = (int)(tailSilence * sampleRate);
+            int frames = lead + body + tail;
+            using (BinaryWriter writer = new BinaryWriter(File.Create(path), Encoding.ASCII))
+            {
+                int dataBytes = frames * channels * 2;
+                writer.Write(Encoding.ASCII.GetBytes("RIFF")); writer.Write(36 + dataBytes); writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                writer.Write(16); writer.Write((short)1); writer.Write((short)channels); writer.Write(sampleRate);
+                writer.Write(sampleRate * channels * 2); writer.Write((short)(channels * 2)); writer.Write((short)16);
+                writer.Write(Encoding.ASCII.GetBytes("data")); writer.Write(dataBytes);
+                for (int i = 0; i < frames; i++)
+                {
+                    double value = i >= lead && i < lead + body ? amplitude * Math.Sin(2 * Math.PI * frequency * (i - lead) / sampleRate) : 0;
+                    for (int c = 0; c < channels; c++) writer.Write((short)(value * short.MaxValue));
+                }
+            }
+            return path;
+        }
+    }
+}
