@@ -202,9 +202,9 @@ namespace AirRadioDemo.Audio {
             if (!buffered) return;
             // The ring holds four seconds of audio. The synchronous prefill of a quarter second,
             // 22050 samples at 44100 Hz stereo, means playback can start before the thread has
-            // run.
+            // run. It is a whole number of frames, since the decoder reads complete blocks only.
             ring = new float[format.SampleRate * format.Channels * 4];
-            bufferedSamples = samples.Read(ring, 0, Math.Min(ring.Length, format.SampleRate * format.Channels / 4));
+            bufferedSamples = samples.Read(ring, 0, Math.Min(ring.Length, format.SampleRate / 4 * format.Channels));
             producer = new Thread(Produce) { IsBackground = true, Name = "QuaraNo file decoder" }; producer.Start();
         }
         private void Produce() {
