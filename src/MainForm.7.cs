@@ -525,6 +525,9 @@ namespace AirRadioDemo
                     ApplyQuaraNoFormTheme(quaraNoFormTheme);
                     ApplyQuaraNoPic(quaraNoPic);
                 }
+                // Repainting the theme restores the mode buttons' first colours, so their state
+                // colours are set again.
+                UpdateMode();
                 // The licence is applied even when the dialog is cancelled, since it can change
                 // inside the dialog either way.
                 if (form.LicenseChanged) ApplyLicenseAfterSettings();
