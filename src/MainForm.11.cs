@@ -564,7 +564,7 @@ namespace AirRadioDemo
 
             if (queue.Count == 0) { RefillQueue(); }
             if (queue.Count > 0) { Say(reason + ": restart audio"); PlayNext(false); RestoreActiveDeckAudio(); }
-            else { Say(reason + ": queue empty"); }
+            else { Say(reason + ": queue empty - checking emergency music"); PlayNext(false); }
         }
 
         private void ResetAutoWatchdog() { deckNotPlayingSince = DateTime.MinValue; deckPositionStalledSince = DateTime.MinValue; watchdogDeck = string.Empty; watchdogPosition = -1; }

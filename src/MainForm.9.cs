@@ -235,6 +235,9 @@ namespace AirRadioDemo
             }
 
             queue.Clear();
+            // The emptied queue is refilled at once, not after a hold left by an earlier refill
+            // that found the saved queue already full.
+            nextAutoQueueRefillAt = DateTime.MinValue;
             RenumberQueue();
             SaveLibrary();
             RefreshQueue();
