@@ -38,6 +38,14 @@ namespace AirRadioDemo.Forms
             if (!HasCompleteCredentials(settings))
                 throw new InvalidOperationException("Λείπουν τα στοιχεία σύνδεσης του LIVE STREAMING.");
 
+            // Under Mono the encoder runs as "mono", so the name check misses it; the encoder this
+            // program started and that still runs blocks a start as well.
+            lock (ProcessSync)
+            {
+                if (encoderProcess != null && !encoderProcess.HasExited)
+                    return false;
+            }
+
             // Any running process named "butt" blocks a start, including one the user installed.
             // Start then returns false instead of launching a second encoder.
             Process[] existing = Process.GetProcessesByName("butt");
