@@ -38,7 +38,11 @@ namespace AirRadioDemo.Audio {
         }
         public NAudio.Wave.WaveFormat WaveFormat { get { return source.WaveFormat; } }
         public NAudio.Wave.PlaybackState PlaybackState { get { return state; } }
-        public float Volume { get { return volume; } set { volume = Math.Max(0f, Math.Min(1f, value)); } }
+        /// <summary>
+        /// A voice that is not playing takes the new volume at once, so a deck loaded at volume 0
+        /// starts silent instead of ramping down from full level.
+        /// </summary>
+        public float Volume { get { return volume; } set { volume = Math.Max(0f, Math.Min(1f, value)); if (state != NAudio.Wave.PlaybackState.Playing) currentVolume = volume; } }
         /// <summary>
         /// Reports the larger of the target and the ramped gain, so a voice that is still fading
         /// out counts as audible until the ramp reaches the target.

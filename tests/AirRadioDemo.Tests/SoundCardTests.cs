@@ -79,8 +79,8 @@ namespace AirRadioDemo.Tests
             Assert.True(onAir.Length > Rate * 2, "less than a second reached the sound card");
             int start = FirstLoud(onAir, 0.1);
             Assert.True(start >= 0 && start + Rate * 2 <= onAir.Length, "tone not found in the capture");
-            // The first two output buffers still carry the gain ramps from full level down to the
-            // deck's volume, so the level is read from the third buffer on (150 ms).
+            // The programme processor's gain settles over the first output buffers, so the level
+            // is read from the third buffer on (150 ms).
             double peak = 0;
             for (int i = start + Rate / 5 * 2; i < onAir.Length; i++) peak = Math.Max(peak, Math.Abs(onAir[i] / 32768.0));
             Assert.InRange(peak, 0.23, 0.27);
