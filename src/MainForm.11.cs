@@ -705,8 +705,9 @@ namespace AirRadioDemo
 
             if (!string.IsNullOrEmpty(activeDeck) && !IsSpotTrack(currentTrack))
             {
-                // Dropping the active deck makes PlayNext treat the current song as finished and
-                // start the spot now.
+                // The current song is stopped and its deck dropped, so PlayNext treats the song
+                // as finished and starts the spot now.
+                audio.Stop(activeDeck);
                 activeDeck = null;
                 nextDeck = "A";
                 ResetAutoWatchdog();
