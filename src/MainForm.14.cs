@@ -389,11 +389,12 @@ namespace AirRadioDemo
         }
 
         /// <summary>
-        /// A spot played inside a broadcast spot break hands back to the relay, not to more music.
+        /// A spot played inside a broadcast spot break, and a track that fills the air while the
+        /// relay buffers at its start, hand on to the relay, not to more music.
         /// </summary>
         private bool ShouldHoldMusicQueueForBroadcast(PlaylistTrack track)
         {
-            return IsSpotTrack(track) && broadcastInterruptedForSpots;
+            return (IsSpotTrack(track) && broadcastInterruptedForSpots) || (broadcasting && broadcastWaitingForAudio);
         }
 
         /// <summary>
