@@ -286,7 +286,8 @@ namespace AirRadioDemo.Tests
             source = null;
             Station.Set(form, "broadcastLastStart", DateTime.Now.AddSeconds(-8));
             Assert.True(TickUntil(() => Flag("broadcastFallbackToAuto"), 12), "no fallback: " + Status);
-            Assert.Contains("AUTO RELIEF 28 - broadcast audio lost", Status);
+            // The next track may already have said "ON AIR" in the same tick; the prefix stays.
+            Assert.StartsWith("AUTO RELIEF 28 | ", Status);
             Assert.True(Flag("broadcastRequested") && !Flag("broadcasting"));
             DateTime retryAt = Station.Get<DateTime>(form, "broadcastRetryAt");
             Assert.InRange((retryAt - DateTime.Now).TotalSeconds, 13, 15.5);
