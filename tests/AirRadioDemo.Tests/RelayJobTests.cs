@@ -260,8 +260,8 @@ namespace AirRadioDemo.Tests
             slot.StartTime = now.AddMinutes(-3).ToString("HH:mm");
             slot.EndTime = now.AddMinutes(-1).ToString("HH:mm");
             Assert.True(TickUntil(() => !Flag("broadcasting"), 2), Status);
-            Assert.Contains("AUTO RELIEF 28 - scheduled broadcast ended", Status);
-            Assert.False(Flag("broadcastRequested"));
+            // Not a lost stream: no retry is kept (the status text may already be the next track's).
+            Assert.False(Flag("broadcastRequested") || Flag("broadcastFallbackToAuto"));
             Assert.True(TickUntil(() => MusicOnAir, 5), "no music after the slot: " + Status);
             AssertHeard(440, 1000, 1.5);
 
