@@ -374,26 +374,32 @@ namespace AirRadioDemo.Tests
         [Fact]
         public void AnUnpreparedLoadIsDeferredAndRetriedOnceTheFileIsReady()
         {
-            Song song = new Song { Artist = "Late", Title = "Load", FileName = Tone("Late - Load.wav", 1, 440) };
+            // The cue start makes the first call defer even when the preparation thread is quick:
+            // a ready reader still has to seek to the cue and refill, and a retry that finds it so
+            // defers again with itself, as the program's callers do.
+            Song song = new Song { Artist = "Late", Title = "Load", FileName = Tone("Late - Load.wav", 1, 440), CueStartMilliseconds = 200 };
             int retries = 0;
             bool loaded = false;
-            Action retry = delegate { retries++; loaded = (bool)Station.Call(form, "TryLoadSong", "B", song, null); };
+            Action retry = null;
+            retry = delegate { retries++; loaded = (bool)Station.Call(form, "TryLoadSong", "B", song, retry); };
             Assert.False((bool)Station.Call(form, "TryLoadSong", "B", song, retry));
             Assert.True(Deferred.Contains("B"));
 
             Stopwatch clock = Stopwatch.StartNew();
-            while (retries == 0 && clock.ElapsedMilliseconds < 4000)
+            while (!loaded && clock.ElapsedMilliseconds < 4000)
             {
                 bool ready = (bool)Station.Call(Audio, "IsFileReady", song.FileName);
+                int before = retries;
                 Station.Call(form, "PrepareUpcomingAudio");
-                if (!ready) Assert.Equal(0, retries);
+                if (!ready) Assert.Equal(before, retries);
                 Thread.Sleep(20);
             }
-            Assert.Equal(1, retries);
             Assert.True(loaded);
+            Assert.InRange(retries, 1, 3);
             Assert.Equal(0, Deferred.Count);
+            int done = retries;
             Station.Call(form, "PrepareUpcomingAudio");
-            Assert.Equal(1, retries);
+            Assert.Equal(done, retries);
         }
 
         [Fact]
