@@ -13,43 +13,6 @@ namespace AirRadioDemo
 {
     public sealed partial class MainForm : Form
     {
-        /// <summary>
-        /// Walks the folder tree breadth-first with an explicit queue, so deep nesting cannot
-        /// overflow the call stack. Results are lazy: nothing is scanned until the caller
-        /// enumerates.
-        /// </summary>
-        private IEnumerable<string> EnumerateAudioFiles(string folder)
-        {
-            Queue<string> pending = new Queue<string>();
-            pending.Enqueue(folder);
-            while (pending.Count > 0)
-            {
-                string current = pending.Dequeue();
-                string[] files = new string[0];
-                string[] directories = new string[0];
-                // A folder that cannot be read contributes no files and no subfolders, and the
-                // walk carries on with the rest of the queue instead of failing the whole import.
-                try
-                {
-                    // Both lists are read before either is used, so if reading the subfolders
-                    // throws, the files already listed for this folder are still yielded.
-                    files = Directory.GetFiles(current);
-                    directories = Directory.GetDirectories(current);
-                }
-                catch (IOException)
-                {
-                }
-                catch (UnauthorizedAccessException)
-                {
-                }
-                foreach (string directory in directories) pending.Enqueue(directory);
-                foreach (string file in files)
-                {
-                    if (MusicImportService.IsSupportedAudioFile(file)) yield return file;
-                }
-            }
-        }
-
         private IEnumerable<Song> SongsWithMissingFiles()
         {
             if (songs == null) yield break;

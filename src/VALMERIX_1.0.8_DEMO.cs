@@ -136,7 +136,7 @@ public sealed partial class MainForm : Form{
  /// is cleared so it is not taken as measured.
  /// </summary>
  void MarkSongsImportedAsFullLength(IEnumerable<Song> tracks){ if(tracks==null)return; foreach(Song s in tracks){ if(s==null || RadioCategories.IsSpots(s.Category))continue; s.CueStartMilliseconds=0; s.CueEndMilliseconds=0; s.AutoCueScanned=true; s.AutoCueStatus="AUTO CUE OFF - FULL SONG"; s.AudioLevelScanned=false; s.AudioLevelRms=0; s.AudioPeakLevel=0; ApplyCueToExistingQueue(s); } }
- void ImportSpotFolder(string folder){ int added=0; foreach(string f in EnumerateAudioFiles(folder)) if(AddSingleSpot(f))added++; SaveLibrary(); Say("Added "+added+" spots"); }
+ void ImportSpotFolder(string folder){ int added=0; foreach(string f in MusicImportService.EnumerateAudioFiles(folder)) if(AddSingleSpot(f))added++; SaveLibrary(); Say("Added "+added+" spots"); }
  /// <summary>
  /// Duplicates are detected by normalized path with case ignored; the new id is one past the
  /// current maximum, or 1 for an empty library.
@@ -238,6 +238,6 @@ public sealed partial class MainForm : Form{
  /// Each file is indexed under three keys, artist plus title, title alone and file name, with keys
  /// compared case-insensitively; one key can list several files.
  /// </summary>
- Dictionary<string,List<string>> BuildRelinkIndex(string folder,out int scanned){ Dictionary<string,List<string>> index=new Dictionary<string,List<string>>(StringComparer.OrdinalIgnoreCase); scanned=0; foreach(string file in EnumerateAudioFiles(folder)){ scanned++; Song candidate=MusicImportService.CreateSongFromFile(file,0); AddRelinkCandidate(index,"track|"+TrackTitleKey(candidate.Artist,candidate.Title),file); AddRelinkCandidate(index,"title|"+NormalizeTitleText(candidate.Title),file); AddRelinkCandidate(index,"file|"+FileNameKey(file),file); } return index; }
+ Dictionary<string,List<string>> BuildRelinkIndex(string folder,out int scanned){ Dictionary<string,List<string>> index=new Dictionary<string,List<string>>(StringComparer.OrdinalIgnoreCase); scanned=0; foreach(string file in MusicImportService.EnumerateAudioFiles(folder)){ scanned++; Song candidate=MusicImportService.CreateSongFromFile(file,0); AddRelinkCandidate(index,"track|"+TrackTitleKey(candidate.Artist,candidate.Title),file); AddRelinkCandidate(index,"title|"+NormalizeTitleText(candidate.Title),file); AddRelinkCandidate(index,"file|"+FileNameKey(file),file); } return index; }
 }
 }

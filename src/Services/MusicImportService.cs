@@ -60,10 +60,11 @@ namespace AirRadioDemo.Services
         {
             ImportResult result = new ImportResult();
             HashSet<string> known = new HashSet<string>((songs ?? Enumerable.Empty<Song>()).Where(song => song != null).Select(song => NormalizePath(song.FileName)), StringComparer.OrdinalIgnoreCase);
-            foreach (string file in EnumerateFiles(folder))
+            // Sorted, so the ids and the cap follow the file names.
+            foreach (string file in EnumerateAudioFiles(folder).OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
             {
                 result.ScannedFiles++;
-                if (!IsSupportedAudioFile(file) || !known.Add(NormalizePath(file)) || result.ImportedSongs.Count >= limit)
+                if (!known.Add(NormalizePath(file)) || result.ImportedSongs.Count >= limit)
                 {
                     result.SkippedFiles.Add(file);
                     continue;
@@ -73,7 +74,12 @@ namespace AirRadioDemo.Services
             return result;
         }
 
-        private static IEnumerable<string> EnumerateFiles(string folder)
+        /// <summary>
+        /// Walks the folder tree breadth-first with an explicit queue, so deep nesting cannot
+        /// overflow the call stack. Results are lazy: nothing is scanned until the caller
+        /// enumerates.
+        /// </summary>
+        public static IEnumerable<string> EnumerateAudioFiles(string folder)
         {
             Queue<string> pending = new Queue<string>();
             pending.Enqueue(folder);
@@ -82,15 +88,26 @@ namespace AirRadioDemo.Services
                 string current = pending.Dequeue();
                 string[] files = new string[0];
                 string[] directories = new string[0];
+                // A folder that cannot be read contributes no files and no subfolders, and the
+                // walk carries on with the rest of the queue instead of failing the whole import.
                 try
                 {
+                    // Both lists are read before either is used, so if reading the subfolders
+                    // throws, the files already listed for this folder are still yielded.
                     files = Directory.GetFiles(current);
                     directories = Directory.GetDirectories(current);
                 }
-                catch (IOException) { }
-                catch (UnauthorizedAccessException) { }
-                foreach (string directory in directories.OrderBy(d => d, StringComparer.OrdinalIgnoreCase)) pending.Enqueue(directory);
-                foreach (string file in files.OrderBy(f => f, StringComparer.OrdinalIgnoreCase)) yield return file;
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+                foreach (string directory in directories) pending.Enqueue(directory);
+                foreach (string file in files)
+                {
+                    if (IsSupportedAudioFile(file)) yield return file;
+                }
             }
         }
 
