@@ -122,7 +122,7 @@ namespace AirRadioDemo.Audio
                         if (decoded == null || decoded.WaveFormat.SampleRate != mp3.SampleRate || decoded.WaveFormat.Channels != channels)
                         {
                             decoded = new NAudio.Wave.BufferedWaveProvider(NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(mp3.SampleRate, channels)) { ReadFully = false };
-                            output = Normalize(decoded);
+                            output = ProgrammeVoice.Normalize(new NAudio.Wave.SampleProviders.WaveToSampleProvider(decoded));
                         }
                         int bytes;
                         // A false sync inside a damaged frame is skipped rather than ending the relay.
@@ -137,15 +137,6 @@ namespace AirRadioDemo.Audio
             }
             catch (EndOfStreamException) { End(); }
             catch (Exception) { lock (sync) if (!disposed) failed = true; }
-        }
-
-        /// <summary>Mono is upmixed and other rates resampled, as ProgrammeVoice.Normalize does.</summary>
-        private static NAudio.Wave.ISampleProvider Normalize(NAudio.Wave.IWaveProvider decoded)
-        {
-            NAudio.Wave.ISampleProvider result = new NAudio.Wave.SampleProviders.WaveToSampleProvider(decoded);
-            if (result.WaveFormat.Channels == 1) result = new NAudio.Wave.SampleProviders.MonoToStereoSampleProvider(result);
-            if (result.WaveFormat.SampleRate != 44100) result = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(result, 44100);
-            return result;
         }
 
         /// <summary>

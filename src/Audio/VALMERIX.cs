@@ -29,7 +29,7 @@ namespace AirRadioDemo.Audio {
         /// Mono is upmixed before the channel check, so only files with more than two channels are
         /// rejected. Any other rate is resampled to 44100, which gives the bus one fixed format.
         /// </summary>
-        private static NAudio.Wave.ISampleProvider Normalize(ProgrammeFileReader reader) {
+        internal static NAudio.Wave.ISampleProvider Normalize(NAudio.Wave.ISampleProvider reader) {
             NAudio.Wave.ISampleProvider result = reader;
             if (result.WaveFormat.Channels == 1) result = new NAudio.Wave.SampleProviders.MonoToStereoSampleProvider(result);
             if (result.WaveFormat.Channels != 2) throw new NotSupportedException("Programme files must be mono or stereo.");
