@@ -15,6 +15,7 @@ using AirRadioDemo.Audio;
 using AirRadioDemo.Models;
 using AirRadioDemo.Services;
 using Xunit;
+using static AirRadioDemo.Tests.DialogAnswers;
 
 namespace AirRadioDemo.Tests
 {
@@ -24,11 +25,8 @@ namespace AirRadioDemo.Tests
         private readonly string folder = Path.Combine(Path.GetTempPath(), "airradio-relay-" + Guid.NewGuid().ToString("N"));
         private readonly string capture;
         private readonly LocalIcecast icecast = new LocalIcecast();
-        private readonly Queue<Action<Form>> answers = new Queue<Action<Form>>();
-        private readonly System.Windows.Forms.Timer answerTimer = new System.Windows.Forms.Timer { Interval = 100 };
+        private readonly DialogAnswers dialogs = new DialogAnswers();
         private readonly List<string> messages = new List<string>();
-        private Form lastAnswered;
-        private int idleTicks;
         private ToneSource source;
         private MainForm form;
 
@@ -41,13 +39,11 @@ namespace AirRadioDemo.Tests
                 Station.Tone(Path.Combine(folder, "music", name + ".wav"), 30, 440);
             form = Station.Start();
             Station.Call(form, "ImportFiles", Path.Combine(folder, "music"), "POP", false);
-            answerTimer.Tick += AnswerTick;
-            answerTimer.Start();
         }
 
         public void Dispose()
         {
-            answerTimer.Dispose();
+            dialogs.Dispose();
             Station.Call(form, "ShutdownAudioForExit");
             form.Dispose();
             if (source != null) source.Dispose();
@@ -95,23 +91,7 @@ namespace AirRadioDemo.Tests
         {
             long from = File.Exists(capture) ? new FileInfo(capture).Length : 0;
             TickUntil(() => false, seconds);
-            byte[] bytes = File.ReadAllBytes(capture);
-            short[] samples = new short[(bytes.Length - from) / 2];
-            Buffer.BlockCopy(bytes, (int)from, samples, 0, samples.Length * 2);
-            List<int> pitches = new List<int>();
-            const int window = 44100 / 4;
-            for (int start = 0; (start + window) * 2 <= samples.Length; start += window)
-            {
-                double sum = 0; int crossings = 0;
-                for (int i = 0; i < window; i++)
-                {
-                    short value = samples[(start + i) * 2];
-                    sum += (double)value * value;
-                    if (i > 0 && (samples[(start + i - 1) * 2] < 0) != (value < 0)) crossings++;
-                }
-                pitches.Add(Math.Sqrt(sum / window) / short.MaxValue > 0.05 ? (int)Math.Round(crossings * 2.0 / 10) * 10 : 0);
-            }
-            return pitches.ToArray();
+            return Station.Pitches(capture, from, 0.05);
         }
 
         /// <summary>Most of what went on air over the time was the pitch, and nothing was the other.</summary>
@@ -132,45 +112,6 @@ namespace AirRadioDemo.Tests
         }
 
         #region Dialogs
-
-        /// <summary>The answers act in turn on the newest modal dialog; one left unanswered for 5 s is cancelled.</summary>
-        private void AnswerTick(object sender, EventArgs e)
-        {
-            Form top = Application.OpenForms.Cast<Form>().LastOrDefault(open => open != form && (open.Modal || open.GetType().Name == "MessageBoxForm") && open.Visible && !open.IsDisposed);
-            if (top == null || top == lastAnswered) { idleTicks = 0; return; }
-            if (answers.Count == 0)
-            {
-                if (++idleTicks > 50) top.DialogResult = DialogResult.Cancel;
-                return;
-            }
-            idleTicks = 0;
-            lastAnswered = top;
-            Action<Form> answer = answers.Dequeue();
-            // A message box is answered here; a dialog whose buttons may open another, from its own queue.
-            if (top.GetType().Name == "MessageBoxForm") answer(top);
-            else top.BeginInvoke((MethodInvoker)delegate { answer(top); });
-        }
-
-        private void Answer(params Action<Form>[] steps) { foreach (Action<Form> step in steps) answers.Enqueue(step); }
-
-        private static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control nested in All(child)) yield return nested;
-            }
-        }
-
-        private static Action<Form> Press(string caption)
-        {
-            return dialog => All(dialog).OfType<Button>().First(button => button.Text.StartsWith(caption, StringComparison.Ordinal)).PerformClick();
-        }
-
-        private static Action<Form> Choose(string value)
-        {
-            return dialog => { All(dialog).OfType<ListBox>().First().SelectedItem = value; Press("SAVE")(dialog); };
-        }
 
         /// <summary>Types the URL into BROADCAST SETTINGS and presses TEST STREAM.</summary>
         private static Action<Form> TestStream(string url)
@@ -195,10 +136,10 @@ namespace AirRadioDemo.Tests
             int deadPort = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
-            Answer(TestStream(Url), Note(), TestStream("http://127.0.0.1:" + deadPort + Mount), Note(), dialog => { Station.Get<TextBox>(dialog, "urlBox").Text = Url; Press("SAVE")(dialog); });
+            dialogs.Answer(TestStream(Url), Note(), TestStream("http://127.0.0.1:" + deadPort + Mount), Note(), dialog => { Station.Get<TextBox>(dialog, "urlBox").Text = Url; Press("SAVE")(dialog); });
             Stopwatch clock = Stopwatch.StartNew();
             Run("OpenBroadcastSettings");
-            Assert.Empty(answers);
+            Assert.Empty(dialogs.Pending);
             Assert.True(clock.Elapsed.TotalSeconds < 12, "TEST STREAM took " + clock.Elapsed);
             Assert.Equal(new[] { "Stream responded successfully.", "The stream did not respond. Check the URL or internet connection." }, messages);
             Assert.Equal(Url, Settings.StreamUrl);
@@ -239,7 +180,7 @@ namespace AirRadioDemo.Tests
         {
             StartSource();
             DateTime now = DateTime.Now;
-            Answer(dialog =>
+            dialogs.Answer(dialog =>
             {
                 Station.Get<TextBox>(dialog, "urlBox").Text = Url;
                 Station.Get<CheckBox>(dialog, "scheduleBox").Checked = true;
@@ -249,7 +190,7 @@ namespace AirRadioDemo.Tests
                 Press("SAVE")(dialog);
             });
             Run("OpenBroadcastSettings");
-            Assert.Empty(answers);
+            Assert.Empty(dialogs.Pending);
             BroadcastScheduleSlot slot = Settings.ScheduleSlots.Single();
             Assert.True(Settings.UseSchedule);
             Assert.True(TickUntil(() => Live, 10), "the slot did not go live: " + Status);
@@ -309,9 +250,9 @@ namespace AirRadioDemo.Tests
         {
             StartSource();
             Settings.StreamUrl = Url;
-            Answer(Press("START AS"), Choose("BROADCAST"), Press("SAVE"));
+            dialogs.Answer(Press("START AS"), Choose("BROADCAST"), Press("SAVE"));
             Run("OpenStartupSettings");
-            Assert.Empty(answers);
+            Assert.Empty(dialogs.Pending);
             Assert.Equal("BROADCAST", Station.Get<string>(form, "startupMode"));
 
             Station.Call(form, "ShutdownAudioForExit");

@@ -22,7 +22,6 @@ namespace AirRadioDemo.Tests
     /// </summary>
     public class SafetyDemoJobTests : IDisposable
     {
-        private const int Rate = 44100;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "airradio-safety-" + Guid.NewGuid().ToString("N"));
         private readonly string capture;
         private MainForm form;
@@ -124,37 +123,11 @@ namespace AirRadioDemo.Tests
         }
 
         /// <summary>
-        /// The main frequency of each quarter second of the capture (left channel, zero crossings),
-        /// or 0 where it is quiet.
-        /// </summary>
-        private int[] CapturedPitches()
-        {
-            byte[] bytes = File.ReadAllBytes(capture);
-            short[] samples = new short[bytes.Length / 2];
-            Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 2);
-            List<int> pitches = new List<int>();
-            int window = Rate / 4;
-            for (int start = 0; (start + window) * 2 <= samples.Length; start += window)
-            {
-                double sum = 0; int crossings = 0;
-                for (int i = 0; i < window; i++)
-                {
-                    short value = samples[(start + i) * 2];
-                    sum += (double)value * value;
-                    if (i > 0 && (samples[(start + i - 1) * 2] < 0) != (value < 0)) crossings++;
-                }
-                bool loud = Math.Sqrt(sum / window) / short.MaxValue > 0.1;
-                pitches.Add(loud ? (int)Math.Round(crossings * 2.0 / 10) * 10 : 0);
-            }
-            return pitches.ToArray();
-        }
-
-        /// <summary>
         /// The distinct tones in the order they went on air, each heard for at least two windows.
         /// </summary>
         private int[] ToneOrder()
         {
-            int[] pitches = CapturedPitches();
+            int[] pitches = Station.Pitches(capture, 0, 0.1);
             List<int> order = new List<int>();
             for (int i = 1; i < pitches.Length; i++)
                 if (pitches[i] > 0 && pitches[i] == pitches[i - 1] && (order.Count == 0 || order[order.Count - 1] != pitches[i])) order.Add(pitches[i]);

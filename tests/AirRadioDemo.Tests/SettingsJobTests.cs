@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using AirRadioDemo.Models;
 using AirRadioDemo.Services;
 using Xunit;
+using static AirRadioDemo.Tests.DialogAnswers;
 
 namespace AirRadioDemo.Tests
 {
@@ -21,10 +22,7 @@ namespace AirRadioDemo.Tests
     public class SettingsJobTests : IDisposable
     {
         private readonly string music = Path.Combine(Path.GetTempPath(), "airradio-settings-" + Guid.NewGuid().ToString("N"));
-        private readonly Queue<Action<Form>> answers = new Queue<Action<Form>>();
-        private readonly System.Windows.Forms.Timer answerTimer = new System.Windows.Forms.Timer { Interval = 100 };
-        private Form lastAnswered;
-        private int idleTicks;
+        private readonly DialogAnswers dialogs = new DialogAnswers();
         private MainForm form;
 
         public SettingsJobTests()
@@ -34,13 +32,11 @@ namespace AirRadioDemo.Tests
             Station.Tone(Path.Combine(music, "sub", "Gamma - Three.wav"), 3, 660);
             form = Station.Start();
             Station.Set(form, "automatic", false);
-            answerTimer.Tick += AnswerTick;
-            answerTimer.Start();
         }
 
         public void Dispose()
         {
-            answerTimer.Dispose();
+            dialogs.Dispose();
             Store().WaitForPendingSaves(5000);
             form.Dispose();
             UiLanguageService.CurrentLanguage = "EN";
@@ -63,46 +59,6 @@ namespace AirRadioDemo.Tests
             form.Dispose();
             File.Delete(Path.Combine(Station.Folder, "QuaraNo.running"));
             form = new MainForm();
-        }
-
-        /// <summary>
-        /// Each answer acts on the newest open modal dialog once it is not the one answered last;
-        /// a dialog left unanswered for 5 s is cancelled so a test cannot hang.
-        /// </summary>
-        private void AnswerTick(object sender, EventArgs e)
-        {
-            Form top = Application.OpenForms.Cast<Form>().LastOrDefault(open => open != form && open.Modal && open.Visible && !open.IsDisposed);
-            if (top == null || top == lastAnswered) { idleTicks = 0; return; }
-            if (answers.Count == 0)
-            {
-                if (++idleTicks > 50) top.DialogResult = DialogResult.Cancel;
-                return;
-            }
-            idleTicks = 0;
-            lastAnswered = top;
-            Action<Form> answer = answers.Dequeue();
-            top.BeginInvoke((MethodInvoker)delegate { answer(top); });
-        }
-
-        private void Answer(params Action<Form>[] steps) { foreach (Action<Form> step in steps) answers.Enqueue(step); }
-
-        private static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (Control nested in All(child)) yield return nested;
-            }
-        }
-
-        private static Action<Form> Press(string caption)
-        {
-            return dialog => All(dialog).OfType<Button>().First(button => button.Text.Replace("\r", "").Replace("\n", " ").StartsWith(caption, StringComparison.OrdinalIgnoreCase)).PerformClick();
-        }
-
-        private static Action<Form> Choose(string value)
-        {
-            return dialog => { All(dialog).OfType<ListBox>().First().SelectedItem = value; Press("SAVE")(dialog); };
         }
 
         private static Action<Form> Folder(string path)
@@ -132,10 +88,10 @@ namespace AirRadioDemo.Tests
         {
             Station.Set(form, "automatic", true);
             Station.Call(form, "UpdateMode");
-            Answer(Press("START AS"), Choose("MANUAL"), Press("PLAY MODE"), Choose("AUTO SCAN START/END"),
+            dialogs.Answer(Press("START AS"), Choose("MANUAL"), Press("PLAY MODE"), Choose("AUTO SCAN START/END"),
                 Press("BUTTON LANGUAGE"), Choose("GREEK"), Press("SAVE"));
             Run("OpenStartupSettings");
-            Assert.Empty(answers);
+            Assert.Empty(dialogs.Pending);
             Assert.Contains(All(form).OfType<Button>(), button => button.Text == "ΡΥΘΜΙΣΕΙΣ");
             // Saving the settings repaints the theme; the mode buttons still show AutoDJ on.
             Assert.Equal(Color.Green, Station.Get<Button>(form, "autoButton").BackColor);
@@ -149,7 +105,7 @@ namespace AirRadioDemo.Tests
             Station.Call(form, "ApplyStartupMode");
             Assert.False(Station.Get<bool>(form, "automatic"));
 
-            Answer(Press("BUTTON LANGUAGE"), Choose("ENGLISH"), Press("SAVE"));
+            dialogs.Answer(Press("BUTTON LANGUAGE"), Choose("ENGLISH"), Press("SAVE"));
             Run("OpenStartupSettings");
             Assert.Contains(All(form).OfType<Button>(), button => button.Text == "SETTINGS");
         }
@@ -159,7 +115,7 @@ namespace AirRadioDemo.Tests
         {
             Station.Tone(Path.Combine(music, "Delta - Late.wav"), 2, 330, leadSilence: 17);
             Import();
-            Answer(Press("Yes"));
+            dialogs.Answer(Press("Yes"));
             Run("AutoCueAllTracks");
             Pump(() => !Station.Get<bool>(form, "autoCueScanning"));
             Song alpha = Song("One"), late = Song("Late");
@@ -174,7 +130,7 @@ namespace AirRadioDemo.Tests
 
             alpha.CueStartMilliseconds = alpha.CueEndMilliseconds = 0;
             alpha.AutoCueScanned = alpha.AudioLevelScanned = false;
-            Answer(dialog =>
+            dialogs.Answer(dialog =>
             {
                 ListBox list = All(dialog).OfType<ListBox>().First();
                 list.SelectedIndex = list.Items.Cast<object>().ToList().FindIndex(item => item.ToString().Contains("One"));
@@ -189,7 +145,7 @@ namespace AirRadioDemo.Tests
             beta.AutoCueScanned = beta.AudioLevelScanned = false;
             beta.CueEndMilliseconds = 0;
             grid.ClearSelection();
-            Answer(Press("OK"));
+            dialogs.Answer(Press("OK"));
             Run("ManualAutoCue");
             Pump(() => beta.AutoCueScanned && !Station.Get<bool>(form, "autoCueScanning"));
             Assert.InRange(beta.CueEndMilliseconds, 2950, 3050);
@@ -199,7 +155,7 @@ namespace AirRadioDemo.Tests
         public void LicenseShowsThisPcIdAndRefusesAnyKeyWhileTheDemoRuns()
         {
             string pcId = null, status = null;
-            Answer(Press("LICENSE"), dialog =>
+            dialogs.Answer(Press("LICENSE"), dialog =>
             {
                 Press("FIND MY PC ID")(dialog);
                 pcId = All(dialog).OfType<TextBox>().First(box => box.ReadOnly).Text;
@@ -230,12 +186,12 @@ namespace AirRadioDemo.Tests
             File.Move(beta.FileName, Path.Combine(moved, "Beta - Two.wav"));
             File.Delete(gamma.FileName);
 
-            Answer(Folder(moved));
+            dialogs.Answer(Folder(moved));
             Run("RelinkMissingSongs");
             Assert.Equal(Path.Combine(moved, "Beta - Two.wav"), beta.FileName);
             Assert.Equal(beta.FileName, Queue.Single(track => track.Title == "Two").FileName);
 
-            Answer(Press("Yes"));
+            dialogs.Answer(Press("Yes"));
             Run("CleanMissingSongs");
             Assert.DoesNotContain(gamma, Songs);
             Assert.Equal(new[] { "Two" }, Queue.Select(track => track.Title).ToArray());
@@ -248,7 +204,7 @@ namespace AirRadioDemo.Tests
         [Fact]
         public void QuaraNoFormThemeRecoloursAtOnceIsKeptAndTheStationLogoLoadsAndClears()
         {
-            Answer(Press("QUARANO FORM"), dialog => { All(dialog).OfType<ListBox>().First().SelectedIndex = 1; Press("APPLY")(dialog); }, Press("SAVE"));
+            dialogs.Answer(Press("QUARANO FORM"), dialog => { All(dialog).OfType<ListBox>().First().SelectedIndex = 1; Press("APPLY")(dialog); }, Press("SAVE"));
             Run("OpenStartupSettings");
             Assert.Equal(Color.FromArgb(4, 22, 38), form.BackColor);
             Station.Call(form, "ApplyQuaraNoFormTheme", "GOLD");
@@ -257,7 +213,7 @@ namespace AirRadioDemo.Tests
 
             string picture = Path.Combine(music, "logo.png");
             using (Bitmap bitmap = new Bitmap(40, 20)) bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
-            Answer(PickFile(picture));
+            dialogs.Answer(PickFile(picture));
             Run("SelectStationLogo");
             Assert.True(File.Exists(Path.Combine(Station.Folder, "StationLogo.png")));
             Func<Image> logo = () => (Image)Station.Get<Control>(form, "stationLogoBox").GetType().GetProperty("Logo").GetValue(Station.Get<Control>(form, "stationLogoBox"));
@@ -280,7 +236,7 @@ namespace AirRadioDemo.Tests
             Songs.Add(new Song { Artist = "Alpha", Title = "Again", Category = "POP", FileName = Song("One").FileName });
             Safety.EmergencyMusicFolder = Path.Combine(music, "sub");
             string report = null;
-            Answer(Press("Yes"), dialog => { report = All(dialog).OfType<TextBox>().First().Text; Press("CLOSE")(dialog); });
+            dialogs.Answer(Press("Yes"), dialog => { report = All(dialog).OfType<TextBox>().First().Text; Press("CLOSE")(dialog); });
             Run("OpenStationHealthCheck");
             Pump(() => report != null);
             foreach (string line in new[] { "Missing music files: 1", "Duplicate file entries: 1", "Emergency folder: READY", "Streaming settings:", "Free disk space:", "Pending START/END scan:", "Suspicious START/END points:" })
@@ -292,18 +248,18 @@ namespace AirRadioDemo.Tests
         public void EmergencyFolderLufsCrashRecoveryAndEventLogSaveTheirSettings()
         {
             Import();
-            Answer(Folder(Path.Combine(music, "sub")), Press("OK"));
+            dialogs.Answer(Folder(Path.Combine(music, "sub")), Press("OK"));
             Run("OpenEmergencyMusicFolder");
-            Answer(Choose("OFF"), Press("OK"));
+            dialogs.Answer(Choose("OFF"), Press("OK"));
             Run("ToggleLufsLevel");
             Assert.Equal("OFF", Station.Get<MonitorSettings>(form, "monitorSettings").AutoLevelMode);
-            Answer(Press("OK"));
+            dialogs.Answer(Press("OK"));
             Run("ToggleCrashRecovery");
 
             string log = Path.Combine(Station.Folder, "Logs", "QuaraNo-events-" + DateTime.Now.ToString("yyyy-MM") + ".log");
             Station.Call(form, "SkipUnavailableTrack", new PlaylistTrack { FileName = Song("One").FileName });
             Assert.Contains("SKIP", File.ReadAllText(log));
-            Answer(Press("No"));
+            dialogs.Answer(Press("No"));
             Run("OpenEventLogSettings");
             File.Delete(log);
             Station.Call(form, "SkipUnavailableTrack", new PlaylistTrack { FileName = Song("Two").FileName });
@@ -321,7 +277,7 @@ namespace AirRadioDemo.Tests
         {
             Import();
             string backups = Path.Combine(Station.Folder, "Backups");
-            Answer(Press("No"), Press("OK"));
+            dialogs.Answer(Press("No"), Press("OK"));
             Run("OpenAutomaticBackup");
             string today = Path.Combine(backups, "AirRadioLibrary-" + DateTime.Now.ToString("yyyy-MM-dd") + ".xml");
             Assert.Contains("Alpha", File.ReadAllText(today));
@@ -329,11 +285,11 @@ namespace AirRadioDemo.Tests
             string yesterday = Path.Combine(backups, "AirRadioLibrary-" + DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd") + ".xml");
             File.WriteAllText(yesterday, File.ReadAllText(today).Replace("<QuaraNoFormTheme>ORIGINAL<", "<QuaraNoFormTheme>GOLD<"));
             File.SetLastWriteTime(yesterday, DateTime.Now.AddDays(-1));
-            Answer(Press("Cancel"), Press("OK"));
+            dialogs.Answer(Press("Cancel"), Press("OK"));
             Run("OpenAutomaticBackup");
             Assert.True(File.Exists(Path.Combine(Station.Folder, "AirRadioLibrary.restore.xml")));
 
-            Answer(Press("Yes"));
+            dialogs.Answer(Press("Yes"));
             Run("OpenAutomaticBackup");
             Assert.False(Safety.AutomaticDailyBackup);
 
@@ -353,7 +309,7 @@ namespace AirRadioDemo.Tests
             Import();
             Song gamma = Song("Three");
             Queue.Add(new PlaylistTrack { Title = "Three", FileName = gamma.FileName, Status = "MANUAL" });
-            Answer(Folder(Path.Combine(music, "sub")), Press("Yes"));
+            dialogs.Answer(Folder(Path.Combine(music, "sub")), Press("Yes"));
             Run("RemoveFolder");
             Assert.DoesNotContain(gamma, Songs);
             Assert.Empty(Queue);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -71,6 +72,32 @@ namespace AirRadioDemo.Tests
                 }
             }
             return path;
+        }
+
+        /// <summary>
+        /// The main frequency of each quarter second of a 44.1 kHz stereo capture from the byte
+        /// offset on (left channel, zero crossings, to 10 Hz), or 0 where its RMS is at or below
+        /// the loudness.
+        /// </summary>
+        public static int[] Pitches(string capture, long from, double loudness)
+        {
+            byte[] bytes = File.ReadAllBytes(capture);
+            short[] samples = new short[(bytes.Length - from) / 2];
+            Buffer.BlockCopy(bytes, (int)from, samples, 0, samples.Length * 2);
+            List<int> pitches = new List<int>();
+            const int window = 44100 / 4;
+            for (int start = 0; (start + window) * 2 <= samples.Length; start += window)
+            {
+                double sum = 0; int crossings = 0;
+                for (int i = 0; i < window; i++)
+                {
+                    short value = samples[(start + i) * 2];
+                    sum += (double)value * value;
+                    if (i > 0 && (samples[(start + i - 1) * 2] < 0) != (value < 0)) crossings++;
+                }
+                pitches.Add(Math.Sqrt(sum / window) / short.MaxValue > loudness ? (int)Math.Round(crossings * 2.0 / 10) * 10 : 0);
+            }
+            return pitches.ToArray();
         }
     }
 }

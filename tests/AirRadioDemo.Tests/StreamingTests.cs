@@ -11,6 +11,7 @@ using AirRadioDemo.Forms;
 using AirRadioDemo.Models;
 using AirRadioDemo.Services;
 using Xunit;
+using static AirRadioDemo.Tests.DialogAnswers;
 
 namespace AirRadioDemo.Tests
 {
@@ -77,11 +78,6 @@ namespace AirRadioDemo.Tests
                 if (dialog != null) action(dialog);
             };
             timer.Start();
-        }
-
-        private static IEnumerable<Control> All(Control parent)
-        {
-            return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
         }
 
         private static void Click(Form dialog, string text)
