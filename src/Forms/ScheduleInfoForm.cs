@@ -111,29 +111,18 @@ namespace AirRadioDemo.Forms
         }
 
         /// <summary>
-        /// Follows AutoQueueService.RuleAppliesToDay: blank means every day; tokens are numbers
-        /// (0 is Sunday) or day names. A list with no valid day never applies.
+        /// The days AutoQueueService.RuleAppliesToDay gives the rule, in week order: blank means
+        /// every day, and a list with no valid day never applies.
         /// </summary>
         internal static string DescribeDays(ScheduleRule rule)
         {
             if (string.IsNullOrWhiteSpace(rule.DaysOfWeek)) return "EVERY DAY";
-            List<string> names = new List<string>();
-            foreach (string token in rule.DaysOfWeek.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int number;
-                DayOfWeek day;
-                if (int.TryParse(token.Trim(), out number))
-                {
-                    if (number >= 0 && number <= 6) names.Add(((DayOfWeek)number).ToString().ToUpperInvariant());
-                }
-                else if (Enum.TryParse(token.Trim(), true, out day) && Enum.IsDefined(typeof(DayOfWeek), day))
-                {
-                    names.Add(day.ToString().ToUpperInvariant());
-                }
-            }
+            List<string> names = Enum.GetValues(typeof(DayOfWeek)).Cast<DayOfWeek>()
+                .Where(day => AutoQueueService.RuleAppliesToDay(rule, day))
+                .Select(day => day.ToString().ToUpperInvariant())
+                .ToList();
             if (names.Count == 0) return "NO VALID DAY (" + rule.DaysOfWeek.Trim() + ")";
-            List<string> distinct = names.Distinct().ToList();
-            return distinct.Count == 7 ? "EVERY DAY" : string.Join(", ", distinct);
+            return names.Count == 7 ? "EVERY DAY" : string.Join(", ", names);
         }
 
         /// <summary>

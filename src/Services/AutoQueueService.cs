@@ -266,7 +266,7 @@ namespace AirRadioDemo.Services
             return null;
         }
 
-        private static bool RuleAppliesToDay(ScheduleRule rule, DayOfWeek day)
+        internal static bool RuleAppliesToDay(ScheduleRule rule, DayOfWeek day)
         {
             // A rule with no day list applies every day.
             if (rule == null || string.IsNullOrWhiteSpace(rule.DaysOfWeek))
