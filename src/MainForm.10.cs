@@ -617,10 +617,7 @@ namespace AirRadioDemo
         {
             if (String.IsNullOrEmpty(activeDeck)) return;
             if (!audio.IsPlaying(activeDeck)) return;
-            // The second call sets the deck to a flat 1000 and replaces the guarded level just
-            // applied.
             SetDeckOutputVolume(activeDeck, 1000);
-            audio.SetVolume(activeDeck, 1000);
         }
 
         /// <summary>

@@ -326,6 +326,8 @@ namespace AirRadioDemo
             if (!string.Equals(historyGrid.Columns[0].HeaderText, text, StringComparison.Ordinal))
             {
                 historyGrid.Columns[0].HeaderText = text;
+                // Mono's grid does not repaint its header for a new HeaderText by itself.
+                historyGrid.InvalidateColumn(0);
             }
         }
 

@@ -25,10 +25,11 @@ namespace AirRadioDemo
             var root = mainRoot;
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-            // Row heights top to bottom: decks fixed at 210 px, the middle row takes all leftover
+            // Row heights top to bottom: decks fixed at 230 px, so the group box holds the deck's
+            // 188 px of fixed rows down to its position bar; the middle row takes all leftover
             // height, the footer is fixed at 165 px and the status line at 28 px. Only the middle
             // row grows when the window is resized.
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 210));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, 230));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 165));
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));

@@ -258,6 +258,7 @@ namespace AirRadioDemo
                 ColumnCount = 1,
                 RowCount = 2,
                 BackColor = Color.FromArgb(6, 17, 31),
+                Margin = Padding.Empty,
                 Padding = new Padding(0)
             };
             bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));

@@ -297,6 +297,8 @@ namespace AirRadioDemo
             automatic = false;
             KeepBroadcastHotStandbySilent(DateTime.Now);
             audio.Play(deck);
+            // A crossfade may have left this deck's output at 0, so it plays at its slider level.
+            SetDeckOutputVolume(deck, (deck == "A" ? volA : volB).Value * 10);
             activeDeck = deck;
             nextDeck = deck == "A" ? "B" : "A";
             UpdateMode();

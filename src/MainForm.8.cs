@@ -302,7 +302,7 @@ namespace AirRadioDemo
                 {
                     mainRoot.ColumnCount = 2; mainRoot.RowCount = 4; mainRoot.Padding = new Padding(7);
                     mainRoot.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F)); mainRoot.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
-                    mainRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 210F)); mainRoot.RowStyles.Add(new RowStyle(SizeType.Percent, 100F)); mainRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 165F)); mainRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 28F));
+                    mainRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 230F)); mainRoot.RowStyles.Add(new RowStyle(SizeType.Percent, 100F)); mainRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 165F)); mainRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 28F));
                     mainRoot.Controls.Add(deckAView, 0, 0); mainRoot.Controls.Add(deckBView, 1, 0);
                     mainRoot.Controls.Add(queueView, 0, 1); mainRoot.Controls.Add(libraryView, 1, 1);
                     mainRoot.Controls.Add(bottomView, 0, 2); mainRoot.SetColumnSpan(bottomView, 2);

@@ -49,6 +49,8 @@ namespace AirRadioDemo.Forms
             // empty-selection message.
             grid.CellDoubleClick += delegate { AddClick(null, EventArgs.Empty); };
             Controls.Add(grid);
+            // The Fill grid is docked last, inside the space the top and bottom bars leave.
+            grid.BringToFront();
 
             FlowLayoutPanel bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft, BackColor = Theme.Panel, Padding = new Padding(8) };
             Button add = new Button { Text = "ADD FIRST", Width = 105, Height = 32, BackColor = Theme.AccentGreen, ForeColor = Color.White };

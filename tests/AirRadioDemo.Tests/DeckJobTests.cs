@@ -139,6 +139,16 @@ namespace AirRadioDemo.Tests
             long half = Mark();
             Ticks(400);
 
+            // At the window's minimum size each deck's position bar lies wholly inside its deck.
+            form.Size = form.MinimumSize;
+            foreach (string name in new[] { "posA", "posB" })
+            {
+                Control shown = Field<ProgressBar>(name);
+                Rectangle bounds = shown.Bounds;
+                for (Control parent = shown.Parent; parent != form; bounds.Offset(parent.Location), parent = parent.Parent)
+                    Assert.True(parent.ClientRectangle.Contains(bounds), name + " is cut off by its " + parent.GetType().Name);
+            }
+
             // A click in the middle of the position bar moves the deck to the middle of the track.
             ProgressBar bar = Field<ProgressBar>("posA");
             Station.Call(form, "SeekOnAirDeckFromBar", "A", bar, new MouseEventArgs(MouseButtons.Left, 1, bar.Width / 2, 5, 0));
@@ -159,10 +169,21 @@ namespace AirRadioDemo.Tests
             Assert.False(Playing("A"));
             Assert.Equal(0, (int)Station.Call(Audio, "GetPositionMilliseconds", "A"));
 
+            // LOAD B + PLAY B fades deck A down; PLAY A then brings it back at its slider level.
+            Station.Call(form, "LoadSelected", "B", null);
+            Assert.True(TickUntil(() => Field<Song>("loadedB") != null, 4000), "LOAD B never loaded the deck");
+            Station.Call(form, "PlayB", null, EventArgs.Empty);
+            Assert.True(TickUntil(() => Playing("B") && !Field<bool>("fading"), 6000), "PLAY B never faded over");
+            Station.Call(form, "StopB", null, EventArgs.Empty);
+            Station.Call(form, "PlayA", null, EventArgs.Empty);
+            long again = Mark();
+            Ticks(400);
+
             short[] pcm = ReadCapture();
             Assert.InRange(Level(pcm, full + Rate / 10, Rate / 5, 440), 0.45, 0.52);
             Assert.InRange(Level(pcm, half + Rate / 5, Rate / 10, 440), 0.22, 0.27);
             Assert.True(Level(pcm, paused + Rate / 10, Rate / 10, 440) < 0.01, "the paused deck is still heard");
+            Assert.InRange(Level(pcm, again + Rate / 5, Rate / 10, 440), 0.22, 0.27);
         }
 
         private PlaylistTrack Track(string file, string category = "POP")
@@ -276,6 +297,9 @@ namespace AirRadioDemo.Tests
             Assert.Equal(historyBefore + 1, historyGrid.Rows.Count);
             Assert.Same(first, historyGrid.Rows[0].Tag);
             Assert.True(TickUntil(() => !Field<bool>("fading"), 3000));
+            // Auto pilot keeps the on-air deck at its auto level under the limiter, not at full.
+            Ticks(200);
+            Assert.Equal(Station.Call(form, "ApplyDeckAudioGuard", second.Player, 1000), Station.Get<Dictionary<string, int>>(Audio, "deckVolumes")[second.Player]);
 
             // The two songs overlap in the capture: a crossfade, not a gap.
             double from = 300 + 40 * int.Parse(first.Title.Substring(1)), to = 1000 + 40 * int.Parse(second.Title.Substring(1));
@@ -315,6 +339,9 @@ namespace AirRadioDemo.Tests
             {
                 Station.Get<ComboBox>(dialog, "categoryBox").SelectedItem = "POP";
                 DataGridView grid = Station.Get<DataGridView>(dialog, "grid");
+                // The song list starts below the Category bar, so its headers and first row show.
+                dialog.PerformLayout();
+                Assert.Equal(Station.Get<ComboBox>(dialog, "categoryBox").Parent.Bottom, grid.Top);
                 grid.CurrentCell = grid.Rows[1].Cells[0];
                 Station.Call(dialog, "AddClick", null, EventArgs.Empty);
                 Assert.Equal(DialogResult.OK, dialog.DialogResult);
@@ -381,17 +408,15 @@ namespace AirRadioDemo.Tests
             int retries = 0;
             bool loaded = false;
             Action retry = null;
-            retry = delegate { retries++; loaded = (bool)Station.Call(form, "TryLoadSong", "B", song, retry); };
+            // A retry only ever runs once the file is ready.
+            retry = delegate { Assert.True((bool)Station.Call(Audio, "IsFileReady", song.FileName)); retries++; loaded = (bool)Station.Call(form, "TryLoadSong", "B", song, retry); };
             Assert.False((bool)Station.Call(form, "TryLoadSong", "B", song, retry));
             Assert.True(Deferred.Contains("B"));
 
             Stopwatch clock = Stopwatch.StartNew();
             while (!loaded && clock.ElapsedMilliseconds < 4000)
             {
-                bool ready = (bool)Station.Call(Audio, "IsFileReady", song.FileName);
-                int before = retries;
                 Station.Call(form, "PrepareUpcomingAudio");
-                if (!ready) Assert.Equal(before, retries);
                 Thread.Sleep(20);
             }
             Assert.True(loaded);
