@@ -304,7 +304,8 @@ namespace AirRadioDemo.Tests
             double processed = Amplitude(onAir, (int)(on[0] / 2), (int)(on[1] - on[0]) / 4, 440);
             double bypassed = Amplitude(onAir, (int)(off[0] / 2), (int)(off[1] - off[0]) / 4, 440);
             Assert.True(Math.Abs(20 * Math.Log10(processed / 0.5)) > 1.5, "the processor left the level at " + processed);
-            Assert.InRange(bypassed, 0.48, 0.52);
+            // Bypassed, the tone keeps the deck's limiter level: 0.5 x 0.95.
+            Assert.InRange(bypassed, 0.455, 0.49);
 
             Restart();
             AudioEngine audio = Audio;
