@@ -257,7 +257,8 @@ namespace AirRadioDemo
                     string text = string.IsNullOrWhiteSpace(PlaceholderText)
                         ? "QUARANO PRO"
                         : PlaceholderText;
-                    TextRenderer.DrawText(e.Graphics, text, new Font("Segoe UI Semibold", 12f, FontStyle.Bold), inner, Color.Gold, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                    using (Font font = new Font("Segoe UI Semibold", 12f, FontStyle.Bold))
+                        TextRenderer.DrawText(e.Graphics, text, font, inner, Color.Gold, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                     return;
                 }
                 e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;

@@ -178,7 +178,7 @@ namespace AirRadioDemo
             }
             else if (pic == "AIRWAVE PRO")
             {
-                AddReferenceHotspot(new Rectangle(0,QueueTarget,82,51), design, FocusDashboard, "ON AIR");
+                AddReferenceHotspot(new Rectangle(0,QueueTarget,82,51), design, FocusOnAirDeck, "ON AIR");
                 AddReferenceHotspot(new Rectangle(0,79,82,50), design, delegate { queueGrid.Focus(); }, "PLAYLIST");
                 AddReferenceHotspot(new Rectangle(0,129,82,50), design, OpenSpots, "SPOTS");
                 AddReferenceHotspot(new Rectangle(0,179,82,51), design, OpenSchedule, "SCHEDULE");
@@ -189,7 +189,7 @@ namespace AirRadioDemo
             }
             else
             {
-                AddReferenceHotspot(new Rectangle(0,87,136,42), design, FocusDashboard, "ON AIR");
+                AddReferenceHotspot(new Rectangle(0,87,136,42), design, FocusOnAirDeck, "ON AIR");
                 AddReferenceHotspot(new Rectangle(0,129,136,42), design, FocusDashboard, "DASHBOARD");
                 AddReferenceHotspot(new Rectangle(0,171,136,42), design, delegate { queueGrid.Focus(); }, "PLAYLISTS");
                 AddReferenceHotspot(new Rectangle(0,213,136,42), design, delegate { libraryGrid.Focus(); }, "MUSIC LIBRARY");

@@ -429,13 +429,14 @@ namespace AirRadioDemo
             {
                 // The callback can run off the UI thread after the form closed or before the
                 // handle exists; BeginInvoke would throw in either case, so the result is dropped.
-                if (target.IsDisposed || !target.IsHandleCreated) return;
+                if (target.IsDisposed || !target.IsHandleCreated) { if (foundImage != null) foundImage.Dispose(); return; }
                 target.BeginInvoke((MethodInvoker)delegate
                 {
                     int currentRequest = string.Equals(deck, "B", StringComparison.OrdinalIgnoreCase) ? deckArtworkRequestB : deckArtworkRequestA;
                     // A stale request, no image, or a result tagged QUARANO all leave the current
-                    // logo as it is, because the default logo has already been set above.
-                    if (currentRequest != requestId || foundImage == null || string.Equals(provider, "QUARANO", StringComparison.OrdinalIgnoreCase)) return;
+                    // logo as it is, because the default logo has already been set above; an
+                    // image not used is disposed, since this callback owns it.
+                    if (currentRequest != requestId || foundImage == null || string.Equals(provider, "QUARANO", StringComparison.OrdinalIgnoreCase)) { if (foundImage != null) foundImage.Dispose(); return; }
 
                     Image previousLogo = target.Logo;
                     target.Logo = foundImage;

@@ -623,7 +623,7 @@ namespace AirRadioDemo
                 healthCheckRunning = false;
                 // A worker error or a null result is shown as a single error with a failure
                 // report.
-                if (de.Error == null) currentHealth = de.Result as AirRadioDemo.Services.HealthCheckResult;
+                currentHealth = de.Error == null ? de.Result as AirRadioDemo.Services.HealthCheckResult : null;
                 if (currentHealth == null)
                 {
                     currentHealth = new AirRadioDemo.Services.HealthCheckResult();

@@ -42,8 +42,8 @@ namespace AirRadioDemo
         {
             safetySettings = NormalizeSafetySettings(safetySettings);
             // The buttons map as Yes = toggle, No = back up now, Cancel = stage yesterday's
-            // backup. Closing the box with the window button also returns Cancel, so that path
-            // reaches the staging step too.
+            // backup. Closing the box with the window button also returns Cancel, so staging asks
+            // once more and goes ahead only on Yes.
             var answer = MessageBox.Show(this, "Automatic daily backup is " + (safetySettings.AutomaticDailyBackup ? "ON" : "OFF") + ".\n\nYES: turn it " + (safetySettings.AutomaticDailyBackup ? "OFF" : "ON") + "\nNO: create a backup now\nCANCEL: restore the previous day on next start", "AUTOMATIC BACKUP", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (answer == DialogResult.Yes)
             {
@@ -59,6 +59,7 @@ namespace AirRadioDemo
                 ManualBackupNow(sender, e);
                 return;
             }
+            if (MessageBox.Show(this, "Restore the previous day on next start?", "RESTORE BACKUP", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // A null or empty path means no previous-day backup exists. The staged file only loads
             // on the next start.
             string path = safetyService.StagePreviousDayBackup();

@@ -482,9 +482,9 @@ namespace AirRadioDemo.Audio
             int cueStart = GetSafeCueStart(song);
             int cueEnd = GetSafeCueEnd(player, song);
             string command = "play " + alias;
-            // A cue start is passed only when it lies before the cue end. Otherwise play runs from
-            // the current position, up to the cue end when that is known.
-            if (cueStart > 0 && cueEnd > cueStart)
+            // A cue start is passed only when it lies before the cue end and the deck sits before
+            // it. Otherwise play runs from the current position, up to the cue end when that is known.
+            if (cueStart > 0 && cueEnd > cueStart && GetStatusInt(player, "position") < cueStart)
                 command += " from " + cueStart + " to " + cueEnd;
             else if (cueEnd > 0)
                 command += " to " + cueEnd;

@@ -401,9 +401,10 @@ namespace AirRadioDemo.Audio {
                 currentVolume += (targetGain - currentVolume) * volumeSmoothing;
                 for (int c = 0; c < channels && i + c < read; c++) {
                     int j = offset + i + c; float dry = source.Dry[i + c];
-                    // A NaN or infinite dry sample is replaced with silence so it cannot pass into
-                    // the mix or the meters.
+                    // A NaN or infinite dry or processed sample is replaced with silence so it
+                    // cannot pass into the mix or the meters.
                     if (float.IsNaN(dry) || float.IsInfinity(dry)) dry = 0f;
+                    if (float.IsNaN(buffer[j]) || float.IsInfinity(buffer[j])) buffer[j] = 0f;
                     float sample = (dry + (buffer[j] - dry) * blend) * currentVolume; buffer[j] = sample;
                     if (c == 0) { inL = Math.Max(inL, Math.Abs(dry)); outL = Math.Max(outL, Math.Abs(sample)); }
                     else if (c == 1) { inR = Math.Max(inR, Math.Abs(dry)); outR = Math.Max(outR, Math.Abs(sample)); }

@@ -23,8 +23,8 @@ namespace AirRadioDemo.Forms
         private readonly DateTimePicker endTimePicker;
         private readonly DataGridView scheduleGrid;
         /// <summary>
-        /// Working copy of the slots; after every RefreshScheduleGrid its order matches the grid
-        /// rows, so a grid row index is also a list index.
+        /// Working copy of the slots; each grid row's Tag holds its slot, and after every
+        /// RefreshScheduleGrid the list order matches the grid rows until a header click re-sorts them.
         /// </summary>
         private readonly List<BroadcastScheduleSlot> slots;
         /// <summary>
@@ -274,16 +274,14 @@ namespace AirRadioDemo.Forms
         }
 
         /// <summary>
-        /// Relies on slots being in grid order, which RefreshScheduleGrid keeps; removing anything
-        /// also ends the synthesized-slot state.
+        /// Removes the slot held in the selected row's Tag, so a header click that re-sorted the
+        /// rows still removes the selected slot; removing anything also ends the synthesized-slot state.
         /// </summary>
         private void RemoveSlotClick(object sender, EventArgs e)
         {
             if(scheduleGrid.CurrentRow == null) return;
-            int index = scheduleGrid.CurrentRow.Index;
-            // Guards against a stale row index after the grid was rebuilt.
-            if(index < 0 || index >= slots.Count) return;
-            slots.RemoveAt(index);
+            // Guards against a row that holds no slot after the grid was rebuilt.
+            if(!slots.Remove(scheduleGrid.CurrentRow.Tag as BroadcastScheduleSlot)) return;
             generatedLegacySlot = false;
             RefreshScheduleGrid();
         }

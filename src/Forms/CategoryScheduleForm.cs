@@ -269,7 +269,7 @@ namespace AirRadioDemo.Forms
                 DayOfWeek day;
                 if (int.TryParse(part.Trim(), out number) && Enum.IsDefined(typeof(DayOfWeek), number))
                     days.Add((DayOfWeek)number);
-                else if (Enum.TryParse(part.Trim(), true, out day))
+                else if (Enum.TryParse(part.Trim(), true, out day) && Enum.IsDefined(typeof(DayOfWeek), day))
                     days.Add(day);
             }
             return days.Count == 0 ? (IEnumerable<DayOfWeek>)WeekDays : days.Distinct().ToList();

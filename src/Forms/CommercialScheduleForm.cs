@@ -274,6 +274,8 @@ namespace AirRadioDemo.Forms
                 SpotMode = SpotModeExactTime;
                 UpdateSpotModeButton();
             });
+            // The menu is disposed once it has closed and its item has run.
+            menu.Closed += delegate { BeginInvoke((MethodInvoker)menu.Dispose); };
             // The menu opens just below the button's lower edge.
             menu.Show(spotModeButton, new Point(0, spotModeButton.Height));
         }

@@ -17,9 +17,11 @@ namespace AirRadioDemo.Forms
             // green.
             Color color = result.Errors > 0 ? Theme.Danger : result.Warnings > 0 ? Theme.AccentOrange : Theme.AccentGreen;
             Controls.Add(new Label { Text = result.Status, Dock = DockStyle.Top, Height = 58, TextAlign = ContentAlignment.MiddleCenter, BackColor = color, ForeColor = Color.White, Font = new Font("Segoe UI Semibold", 16F, FontStyle.Bold) });
-            Controls.Add(new TextBox { Text = result.Report, Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.FromArgb(10,29,49), ForeColor = Color.White, Font = new Font("Consolas", 10F), BorderStyle = BorderStyle.FixedSingle });
-            // Dock order matters: this button is added after the Fill text box, so the box still
-            // fills only the space left by the top banner and this bottom button.
+            TextBox report = new TextBox { Text = result.Report, Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.FromArgb(10,29,49), ForeColor = Color.White, Font = new Font("Consolas", 10F), BorderStyle = BorderStyle.FixedSingle };
+            // Dock order matters: controls dock in reverse add order, so the Fill text box is
+            // brought to the front to dock last and fill only the space left by the top banner and
+            // the bottom button.
+            Controls.Add(report); report.BringToFront();
             Button close = new Button { Text = "CLOSE", Dock = DockStyle.Bottom, Height = 46, BackColor = Theme.PanelAlt, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
             close.Click += delegate { Close(); }; Controls.Add(close);
         }

@@ -45,15 +45,16 @@ namespace AirRadioDemo.Services
             bool emergencyReady = Directory.Exists(safety.EmergencyMusicFolder) && EnumerateAudio(safety.EmergencyMusicFolder).Any();
             bool streamingReady = broadcast != null && !string.IsNullOrWhiteSpace(broadcast.EncoderHost) && broadcast.EncoderPort > 0;
             long freeMb = 0;
-            // Any failure to read the drive leaves freeMb at 0, which skips the under-100 MB error
-            // below but still trips the under-1024 MB warning.
-            try { freeMb = new DriveInfo(Path.GetPathRoot(baseDirectory)).AvailableFreeSpace / 1024 / 1024; } catch { }
+            bool driveRead = false;
+            // Any failure to read the drive leaves freeMb at 0 and driveRead false, which skips the
+            // under-100 MB error below but still trips the under-1024 MB warning; a full drive reads 0 too.
+            try { freeMb = new DriveInfo(Path.GetPathRoot(baseDirectory)).AvailableFreeSpace / 1024 / 1024; driveRead = true; } catch { }
 
             HealthCheckResult result = new HealthCheckResult();
             // Errors and warnings count failed checks, not affected items: fifty missing files
             // still add only one warning.
             if (playable == 0) result.Errors++;
-            if (freeMb > 0 && freeMb < 100) result.Errors++;
+            if (driveRead && freeMb < 100) result.Errors++;
             if (missingMusic > 0 || missingSpots > 0 || missingQueue > 0) result.Warnings++;
             if (!emergencyReady) result.Warnings++;
             if (!streamingReady) result.Warnings++;

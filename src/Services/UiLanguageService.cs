@@ -136,9 +136,11 @@ namespace AirRadioDemo.Services
             // Greek captions run longer, so the font is capped at 7.2 points while smaller
             // originals keep their size; for example 9 becomes 7.2 and 6.5 stays 6.5.
             float greekSize = Math.Min(originalFont.Size, 7.2f);
-            // A new Font is made on every Greek pass, and the one it replaces is not disposed
-            // here.
+            // A new Font is made on every Greek pass, and the one it replaces is disposed unless it
+            // is the original.
+            Font previousFont = button.Font;
             button.Font = new Font(originalFont.FontFamily, greekSize, originalFont.Style);
+            if (previousFont != originalFont) previousFont.Dispose();
         }
     }
 }

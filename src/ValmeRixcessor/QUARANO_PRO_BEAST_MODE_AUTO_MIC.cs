@@ -166,10 +166,10 @@ namespace AirRadioDemo.Audio
             }
         }
         /// <summary>
-        /// Only clears the field if the stopped device is still current, so an older instance
-        /// stopping late cannot drop a newer capture.
+        /// Only clears and disposes the field if the stopped device is still current, so an older
+        /// instance stopping late cannot drop a newer capture; StopCapture disposes the ones it stops.
         /// </summary>
-        private void CaptureStopped(object sender, StoppedEventArgs e) { lock(sync) { if (object.ReferenceEquals(sender, capture)) capture=null; } }
+        private void CaptureStopped(object sender, StoppedEventArgs e) { bool current; lock(sync) { current = object.ReferenceEquals(sender, capture); if (current) capture=null; } if (current) { try { ((WaveInEvent)sender).Dispose(); } catch {} } }
         public int Read(float[] buffer, int offset, int count)
         {
             if (buffer == null || count <= 0) return 0;

@@ -187,11 +187,19 @@ namespace AirRadioDemo.Tests
                 Station.Get<DateTimePicker>(dialog, "startTimePicker").Value = now.AddMinutes(-2);
                 Station.Get<DateTimePicker>(dialog, "endTimePicker").Value = now.AddMinutes(3);
                 Press("ADD SLOT")(dialog);
+                // A MONDAY slot, sorted first by a DAY header click, is the one REMOVE SLOT takes.
+                Station.Get<ComboBox>(dialog, "dayBox").SelectedItem = "MONDAY";
+                Press("ADD SLOT")(dialog);
+                DataGridView grid = Station.Get<DataGridView>(dialog, "scheduleGrid");
+                grid.Sort(grid.Columns[0], System.ComponentModel.ListSortDirection.Descending);
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Press("REMOVE SLOT")(dialog);
                 Press("SAVE")(dialog);
             });
             Run("OpenBroadcastSettings");
             Assert.Empty(dialogs.Pending);
             BroadcastScheduleSlot slot = Settings.ScheduleSlots.Single();
+            Assert.Equal("EVERY DAY", slot.Day);
             Assert.True(Settings.UseSchedule);
             Assert.True(TickUntil(() => Live, 10), "the slot did not go live: " + Status);
             Assert.True(Flag("broadcastScheduleControlled"));

@@ -236,9 +236,19 @@ namespace AirRadioDemo.Tests
             Songs.Add(new Song { Artist = "Alpha", Title = "Again", Category = "POP", FileName = Song("One").FileName });
             Safety.EmergencyMusicFolder = Path.Combine(music, "sub");
             string report = null;
-            dialogs.Answer(Press("Yes"), dialog => { report = All(dialog).OfType<TextBox>().First().Text; Press("CLOSE")(dialog); });
+            int reportTop = 0, bannerBottom = -1;
+            dialogs.Answer(Press("Yes"), dialog =>
+            {
+                TextBox box = All(dialog).OfType<TextBox>().First();
+                report = box.Text;
+                reportTop = box.Top;
+                bannerBottom = All(dialog).OfType<Label>().First().Bottom;
+                Press("CLOSE")(dialog);
+            });
             Run("OpenStationHealthCheck");
             Pump(() => report != null);
+            // The report starts below the banner, not under it.
+            Assert.Equal(bannerBottom, reportTop);
             foreach (string line in new[] { "Missing music files: 1", "Duplicate file entries: 1", "Emergency folder: READY", "Streaming settings:", "Free disk space:", "Pending START/END scan:", "Suspicious START/END points:" })
                 Assert.Contains(line, report);
             Assert.Equal(Color.FromArgb(238, 161, 64), Station.Get<Button>(form, "healthButton").BackColor);
@@ -285,7 +295,12 @@ namespace AirRadioDemo.Tests
             string yesterday = Path.Combine(backups, "AirRadioLibrary-" + DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd") + ".xml");
             File.WriteAllText(yesterday, File.ReadAllText(today).Replace("<QuaraNoFormTheme>ORIGINAL<", "<QuaraNoFormTheme>GOLD<"));
             File.SetLastWriteTime(yesterday, DateTime.Now.AddDays(-1));
-            dialogs.Answer(Press("Cancel"), Press("OK"));
+            // Closed with the window button, the box stages nothing; CANCEL asks once more.
+            Action<Form> close = box => box.DialogResult = DialogResult.Cancel;
+            dialogs.Answer(close, close);
+            Run("OpenAutomaticBackup");
+            Assert.False(File.Exists(Path.Combine(Station.Folder, "AirRadioLibrary.restore.xml")));
+            dialogs.Answer(Press("Cancel"), Press("Yes"), Press("OK"));
             Run("OpenAutomaticBackup");
             Assert.True(File.Exists(Path.Combine(Station.Folder, "AirRadioLibrary.restore.xml")));
 
