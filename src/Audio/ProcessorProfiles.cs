@@ -1,5 +1,4 @@
 using System;
-using ValmeRixcessor;
 
 namespace AirRadioDemo.Audio
 {

@@ -6,7 +6,6 @@ using NAudio.Dsp;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using AirRadioDemo.Models;
-using ValmeRixcessor;
 
 namespace AirRadioDemo.Audio
 {

@@ -7,9 +7,8 @@ using NAudio.CoreAudioApi;
 using NAudio.Dsp;
 using NAudio.Wave;
 using AirRadioDemo.Models;
-using AirRadioDemo.Audio;
 
-namespace ValmeRixcessor
+namespace AirRadioDemo.Audio
 {
     public sealed class ProcessorSettings
     {
