@@ -386,7 +386,7 @@ namespace AirRadioDemo.Audio
                     // Windows default is allowed to have number -1.
                     if (outputFactory == null && outputDeviceNumber < 0 && !string.Equals(outputDeviceName, "Windows Default", StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("The selected programme output was not found: " + outputDeviceName);
-                    rebroadcast = new ProgrammeStream(streamUrl, ProgrammeStream.EnsureDecoder());
+                    rebroadcast = new ProgrammeStream(streamUrl, ProgrammeStream.CreateDecoder());
                     EnsureRebroadcastBus();
                     loadedSongs[player] = new Song { Artist = "Broadcast", Title = streamName, FileName = streamUrl };
                     Status = "Rebroadcast buffering to " + outputDeviceName + ".";

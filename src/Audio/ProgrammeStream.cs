@@ -31,7 +31,7 @@ namespace AirRadioDemo.Audio
         public ProgrammeStream(string url, MpegFrameDecoder decoder)
         {
             this.url = url;
-            this.decoder = decoder ?? EnsureDecoder();
+            this.decoder = decoder ?? CreateDecoder();
             thread = new Thread(Run) { IsBackground = true, Name = "Rebroadcast stream" };
             thread.Start();
         }
@@ -40,7 +40,7 @@ namespace AirRadioDemo.Audio
         /// Gives each stream its own NLayer frame decoder. NLayer is fully managed, so MP3 decodes
         /// without Windows ACM; a missing NLayer.dll fails here, inside LoadStream's try.
         /// </summary>
-        public static MpegFrameDecoder EnsureDecoder() { return new MpegFrameDecoder(); }
+        public static MpegFrameDecoder CreateDecoder() { return new MpegFrameDecoder(); }
 
         public float Volume { get { return volume; } set { volume = Math.Max(0f, Math.Min(1f, value)); } }
 

@@ -23,7 +23,7 @@ namespace AirRadioDemo.Tests
             TcpListener listener = Serve(file);
             try
             {
-                ProgrammeStream stream = new ProgrammeStream(UrlOf(listener), ProgrammeStream.EnsureDecoder());
+                ProgrammeStream stream = new ProgrammeStream(UrlOf(listener), ProgrammeStream.CreateDecoder());
                 float[] buffer = new float[4096];
                 using (stream)
                 {
@@ -62,7 +62,7 @@ namespace AirRadioDemo.Tests
             probe.Start();
             string url = UrlOf(probe);
             probe.Stop();
-            using (ProgrammeStream stream = new ProgrammeStream(url, ProgrammeStream.EnsureDecoder()))
+            using (ProgrammeStream stream = new ProgrammeStream(url, ProgrammeStream.CreateDecoder()))
             {
                 Assert.True(WaitForMode(stream, "error"), "Mode stayed " + stream.Mode);
                 float[] buffer = new float[256];
