@@ -316,20 +316,20 @@ namespace AirRadioDemo.Audio
             // Each load uses a fresh GUID in the alias, so the new file can be opened before the
             // deck's old alias is closed. A slash is replaced because the alias is part of an mci
             // command string.
-            string aliasPreview = "airradio_" + player.Replace("/", "_") + "_" + Guid.NewGuid().ToString("N");
-            string commandPreview = "open \"" + song.FileName + "\" alias " + aliasPreview;
-            int errorCode = mciSendString(commandPreview, null, 0, IntPtr.Zero);
+            string alias = "airradio_" + player.Replace("/", "_") + "_" + Guid.NewGuid().ToString("N");
+            string command = "open \"" + song.FileName + "\" alias " + alias;
+            int errorCode = mciSendString(command, null, 0, IntPtr.Zero);
             if (errorCode != 0)
             {
                 // A failed open still gets a close, so nothing is left behind under that alias.
-                mciSendString("close " + aliasPreview, null, 0, IntPtr.Zero);
+                mciSendString("close " + alias, null, 0, IntPtr.Zero);
                 throw new AudioFileLoadException(song.FileName, new InvalidDataException("Windows audio error " + errorCode));
             }
             // Positions, lengths and cue values are all in milliseconds, so mci is switched to
             // that format.
-            mciSendString("set " + aliasPreview + " time format milliseconds", null, 0, IntPtr.Zero);
+            mciSendString("set " + alias + " time format milliseconds", null, 0, IntPtr.Zero);
             Close(player);
-            deckAliases[player] = aliasPreview;
+            deckAliases[player] = alias;
             loadedSongs[player] = song;
             Status = "Loaded deck " + player + ": " + song.Artist + " - " + song.Title;
         }
@@ -802,19 +802,19 @@ namespace AirRadioDemo.Audio
                 broadcastHelperVolume = 0;
                 loadedSongs.Remove(player);
             }
-            object player2;
-            if (streamPlayers.TryGetValue(player, out player2))
+            object streamPlayer;
+            if (streamPlayers.TryGetValue(player, out streamPlayer))
             {
                 object controls;
                 if (streamControls.TryGetValue(player, out controls))
                     InvokeComMethod(controls, "stop");
                 // Clearing the URL releases the stream before the COM objects are released.
-                SetComProperty(player2, "URL", string.Empty);
+                SetComProperty(streamPlayer, "URL", string.Empty);
                 object settings;
                 streamSettings.TryGetValue(player, out settings);
                 ReleaseComObject(controls);
                 ReleaseComObject(settings);
-                ReleaseComObject(player2);
+                ReleaseComObject(streamPlayer);
                 streamControls.Remove(player);
                 streamSettings.Remove(player);
                 streamPlayers.Remove(player);

@@ -127,14 +127,14 @@ namespace AirRadioDemo.Audio
         public PreparedSettings Prepare(ProcessorSettings value)
         {
             PreparedSettings prepared = new PreparedSettings { Value = value, Equalizer = new BiQuadFilter[channels][] };
-            float[] eq = { 50, 150, 400, 1000, 2400, 6000, 15000 };
+            float[] frequencies = { 50, 150, 400, 1000, 2400, 6000, 15000 };
             float[] db = { value.LowDb, value.Eq125Db, value.Eq500Db, value.MidDb, value.Eq2kDb, value.HighMidDb, value.Eq16kDb };
             for (int channel = 0; channel < channels; channel++)
             {
                 prepared.Equalizer[channel] = new BiQuadFilter[7];
                 for (int index = 0; index < 7; index++)
                 {
-                    prepared.Equalizer[channel][index] = BiQuadFilter.PeakingEQ(rate, Math.Min(eq[index], rate * 0.45f), 0.8f, value.EqEnabled ? db[index] : 0);
+                    prepared.Equalizer[channel][index] = BiQuadFilter.PeakingEQ(rate, Math.Min(frequencies[index], rate * 0.45f), 0.8f, value.EqEnabled ? db[index] : 0);
                 }
             }
             return prepared;
@@ -299,7 +299,7 @@ namespace AirRadioDemo.Audio
                         float makeup = Db(-depth + Math.Min(3, depth * current.BandMakeup));
                         float levels = (float)Math.Sqrt(bandEnergy[index]);
                         float average = Math.Max(0.001f, inputRms * agc * BandFractions[index]);
-                        float direction = 1;
+                        float balanceTarget = 1;
                         // Balance nudges each band toward its expected share of the total level,
                         // given by BandFractions. The nudge is limited to -2.5..+3.5 dB, or +1.2
                         // dB for the top two bands.
@@ -307,17 +307,17 @@ namespace AirRadioDemo.Audio
                         {
                             float influence = (0.12f + amount * 0.25f + body * 0.2f) * (index >= 4 ? 0.55f : 1);
                             float ratio = 20 * (float)Math.Log10(average / levels) * influence;
-                            direction = Db(Math.Max(-2.5f, Math.Min(index >= 4 ? 1.2f : 3.5f, ratio)));
+                            balanceTarget = Db(Math.Max(-2.5f, Math.Min(index >= 4 ? 1.2f : 3.5f, ratio)));
                         }
-                        float blockCoefficient = direction < balance[index] ? balanceAttackBlock : balanceReleaseBlock;
-                        if (program) balance[index] = blockCoefficient * balance[index] + (1 - blockCoefficient) * direction;
+                        float blockCoefficient = balanceTarget < balance[index] ? balanceAttackBlock : balanceReleaseBlock;
+                        if (program) balance[index] = blockCoefficient * balance[index] + (1 - blockCoefficient) * balanceTarget;
                         wantedGains[index] = makeup * balance[index];
                         maxReduction = Math.Max(maxReduction, 1 - gains[index]);
                     }
                     // Sustained reduction blends the release from 100 ms toward the slower
                     // per-band release, so that long compression does not pump.
-                    float observedReleaseCoefficient = Math.Max(0, 1 - wantedGains[index]);
-                    sustainedReduction[index] = sustainedCoefficient * sustainedReduction[index] + (1 - sustainedCoefficient) * observedReleaseCoefficient;
+                    float wantedReduction = Math.Max(0, 1 - wantedGains[index]);
+                    sustainedReduction[index] = sustainedCoefficient * sustainedReduction[index] + (1 - sustainedCoefficient) * wantedReduction;
                     float releaseBlend = Math.Min(1, sustainedReduction[index] * 3);
                     float releaseCoefficient = gainRelease + (gainReleaseByBand[index] - gainRelease) * releaseBlend;
                     float coefficientForGain = wantedGains[index] < gains[index] ? gainAttackByBand[index] : releaseCoefficient;
@@ -339,8 +339,8 @@ namespace AirRadioDemo.Audio
                     for (int index = 0; index < Bands; index++)
                     {
                         // Fullness lifts the low three bands by up to 18%, 26% and 10%.
-                        float presence = index == 2 ? 1 + body * 0.1f : index == 1 ? 1 + body * 0.26f : index == 0 ? 1 + body * 0.18f : 1;
-                        dynamicsOutput += split[channel, index] * gains[index] * presence * (index >= 4 ? deEssGain : 1);
+                        float fullnessLift = index == 2 ? 1 + body * 0.1f : index == 1 ? 1 + body * 0.26f : index == 0 ? 1 + body * 0.18f : 1;
+                        dynamicsOutput += split[channel, index] * gains[index] * fullnessLift * (index >= 4 ? deEssGain : 1);
                     }
                     dynamicsOutput *= (1 + amount * 0.26f);
                     float result = dynamicsOutput;

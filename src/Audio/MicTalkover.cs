@@ -261,7 +261,7 @@ namespace AirRadioDemo.Audio
             float release = 1f - (float)Math.Exp(-1.0 / (Math.Max(20, cfg.ReleaseMs) * 0.001 * sampleRate));
             // Limiter recovery has a fixed 90 ms time constant; gain reduction applies at once
             // through the Min below.
-            float limiterAttack = 1f - (float)Math.Exp(-1.0 / (sampleRate * 0.09));
+            float limiterRecovery = 1f - (float)Math.Exp(-1.0 / (sampleRate * 0.09));
             float localPeak = 0f;
             // Steps by frames and assumes two channels; a trailing odd sample is left unwritten.
             for (int i=0;i+1<read;i+=2)
@@ -274,7 +274,7 @@ namespace AirRadioDemo.Audio
                 float needed = peak > 0.98f ? 0.98f / peak : 1f;
                 // Takes the lower of the instant gain needed to keep this frame under 0.98 and the
                 // slowly recovering previous gain.
-                limiterGain = Math.Min(needed, limiterGain + (1f - limiterGain) * limiterAttack);
+                limiterGain = Math.Min(needed, limiterGain + (1f - limiterGain) * limiterRecovery);
                 buffer[offset+i] = left * limiterGain;
                 buffer[offset+i+1] = right * limiterGain;
                 // The meter shows mic level after limiting, not the whole mix.

@@ -263,13 +263,13 @@ namespace AirRadioDemo.Audio {
             try {
                 double measured = 0; long decodedSamples = 0; int frames = 0, changes = 0;
                 using (var file = File.OpenRead(fileName))
-                using (var output16 = new NAudio.Wave.WaveFileWriter(output, NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)))
+                using (var writer = new NAudio.Wave.WaveFileWriter(output, NAudio.Wave.WaveFormat.CreateIeeeFloatWaveFormat(44100, 2)))
                 using (var run = new MemoryStream()) {
                     int runRate = 0, runChannels = 0;
                     for (NAudio.Wave.Mp3Frame frame; (frame = NAudio.Wave.Mp3Frame.LoadFromStream(file)) != null;) {
                         int channels = frame.ChannelMode == NAudio.Wave.ChannelMode.Mono ? 1 : 2;
                         if (runRate != 0 && (frame.SampleRate != runRate || channels != runChannels)) {
-                            decodedSamples += DecodeRun(run, output16); run.SetLength(0); run.Position = 0;
+                            decodedSamples += DecodeRun(run, writer); run.SetLength(0); run.Position = 0;
                             // More than 256 format changes, or a run larger than 1 << 26 bytes (64
                             // MiB), rejects the file and bounds time and memory.
                             if (++changes > 256) throw new InvalidDataException("Too many MP3 format changes.");
@@ -279,7 +279,7 @@ namespace AirRadioDemo.Audio {
                         if (run.Length > 1 << 26) throw new InvalidDataException("MP3 recovery segment exceeds the safe limit.");
                         measured += frame.SampleCount / (double)frame.SampleRate; frames++;
                     }
-                    if (run.Length > 0) decodedSamples += DecodeRun(run, output16);
+                    if (run.Length > 0) decodedSamples += DecodeRun(run, writer);
                     if (frames < 2 || decodedSamples == 0) throw new InvalidDataException("No complete MP3 audio frames.");
                     // The output is always stereo at 44100 Hz, so 88200 samples equal one second.
                     // The tolerance is the larger of 0.25 s and 2 %; for example, a 300 s file may
