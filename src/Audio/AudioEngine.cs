@@ -263,7 +263,7 @@ namespace AirRadioDemo.Audio
         {
             if (song == null || string.IsNullOrWhiteSpace(song.FileName))
                 throw new AudioFileLoadException(song == null ? "" : song.FileName, new InvalidDataException("No audio file selected for deck " + player + "."));
-            if (!System.IO.File.Exists(song.FileName))
+            if (!File.Exists(song.FileName))
                 throw new AudioFileLoadException(song.FileName, new FileNotFoundException("File not found.", song.FileName));
 
             // Processed playback is used while the processor is on, while playback is already
@@ -334,9 +334,9 @@ namespace AirRadioDemo.Audio
             Status = "Loaded deck " + player + ": " + song.Artist + " - " + song.Title;
         }
 
-        internal System.Collections.Generic.List<AudioPlaybackFailure> DrainPlaybackFailures()
+        internal List<AudioPlaybackFailure> DrainPlaybackFailures()
         {
-            var result = new System.Collections.Generic.List<AudioPlaybackFailure>();
+            var result = new List<AudioPlaybackFailure>();
             while (loadFailures.Count > 0) result.Add(loadFailures.Dequeue());
             // Playback failures are collected from the voices at the same time as load failures.
             // TakeFailure is expected to clear each one, so it is reported only once.
@@ -358,12 +358,12 @@ namespace AirRadioDemo.Audio
         {
             try
             {
-                string folder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
-                System.IO.Directory.CreateDirectory(folder);
+                string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
+                Directory.CreateDirectory(folder);
                 // Line breaks in the detail are flattened, so every event stays on one
                 // tab-separated line.
                 string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + kind + "\t" + fileName + "\t" + detail.Replace('\r',' ').Replace('\n',' ') + Environment.NewLine;
-                System.IO.File.AppendAllText(System.IO.Path.Combine(folder, "QuaraNo-audio-files.log"), line);
+                File.AppendAllText(Path.Combine(folder, "QuaraNo-audio-files.log"), line);
             }
             catch { }
         }

@@ -1,9 +1,8 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
-using NAudio.CoreAudioApi;
 using NAudio.Dsp;
 using NAudio.Wave;
 using AirRadioDemo.Models;
@@ -75,14 +74,14 @@ namespace AirRadioDemo.Audio
     internal sealed class MicTalkoverSource : IDisposable, IMicProgrammeSource, ISampleProvider
     {
         private readonly object sync = new object();
-        private readonly System.Collections.Generic.Queue<byte> pending = new System.Collections.Generic.Queue<byte>();
-        private AirRadioDemo.Models.MicSettings settings = AirRadioDemo.Models.MicSettings.Default();
+        private readonly Queue<byte> pending = new Queue<byte>();
+        private MicSettings settings = MicSettings.Default();
         private WaveInEvent capture;
         private volatile bool armed, voiceActive;
         private volatile float lastLevel;
         private bool disposed;
         private int bytesPerSecond;
-        public static System.Collections.Generic.List<MicDeviceInfo> GetDevices() { var result = new System.Collections.Generic.List<MicDeviceInfo>(); try { int count = WaveInEvent.DeviceCount; for (int i=0;i<count;i++) { var caps = WaveIn.GetCapabilities(i); result.Add(new MicDeviceInfo { DeviceNumber=i, Name=caps.ProductName }); } } catch {} return result; }
+        public static List<MicDeviceInfo> GetDevices() { var result = new List<MicDeviceInfo>(); try { int count = WaveInEvent.DeviceCount; for (int i=0;i<count;i++) { var caps = WaveIn.GetCapabilities(i); result.Add(new MicDeviceInfo { DeviceNumber=i, Name=caps.ProductName }); } } catch {} return result; }
         public bool Armed { get { return armed; } }
         public WaveFormat WaveFormat { get { return WaveFormat.CreateIeeeFloatWaveFormat(44100, 2); } }
         public bool VoiceActive { get { return voiceActive; } }
@@ -111,7 +110,7 @@ namespace AirRadioDemo.Audio
             {
                 if (capture != null) return;
                 MicSettings settingsCopy = settings;
-                System.Collections.Generic.List<MicDeviceInfo> devices = GetDevices();
+                List<MicDeviceInfo> devices = GetDevices();
                 int device = settingsCopy.DeviceNumber;
                 // A stored index that is out of range falls back to a name match in either
                 // direction, else to device 0; with no devices, capture does not start.

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
 namespace AirRadioDemo.Audio {
     /// <summary>
     /// Exposes one programme file as 44.1 kHz stereo float audio for the shared bus. Volume changes
@@ -168,7 +165,7 @@ namespace AirRadioDemo.Audio {
                     var decoder = new NAudio.Wave.AudioFileReader(temporaryWave); this.decoder = decoder; samples = decoder;
                 } else {
                     decoder = new NAudio.Wave.MediaFoundationReader(fileName);
-                    samples = NAudio.Wave.WaveExtensionMethods.ToSampleProvider((NAudio.Wave.IWaveProvider)decoder);
+                    samples = NAudio.Wave.WaveExtensionMethods.ToSampleProvider(decoder);
                 }
                 Probe(); UsedFallback = true; StartProducer();
             } catch (Exception error) { DisposeDecoder(); throw new AudioFileLoadException(fileName, new AggregateException("Both audio decoders failed. Primary: " + PrimaryError, error)); }

@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
 using AirRadioDemo.Models;
-using NAudio.CoreAudioApi;
-using NAudio.Dsp;
 using NAudio.Wave;
 
 namespace AirRadioDemo.Audio
