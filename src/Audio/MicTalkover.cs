@@ -244,7 +244,7 @@ namespace AirRadioDemo.Audio
         public WaveFormat WaveFormat { get { return music.WaveFormat; } }
         public int Read(float[] buffer, int offset, int count)
         {
-            Ensure(count);
+            EnsureBuffers(count);
             // The music stream sets the length; mic processing follows the music read.
             int read = music.Read(musicBuffer, 0, count);
             if (read <= 0) return read;
@@ -286,7 +286,7 @@ namespace AirRadioDemo.Audio
         /// <summary>
         /// Buffers only grow, so steady reads allocate nothing.
         /// </summary>
-        private void Ensure(int count) { if (musicBuffer.Length < count) musicBuffer = new float[count]; if (micBuffer.Length < count) micBuffer = new float[count]; }
+        private void EnsureBuffers(int count) { if (musicBuffer.Length < count) musicBuffer = new float[count]; if (micBuffer.Length < count) micBuffer = new float[count]; }
     }
 
     internal sealed class MicVoiceProcessor : ISampleProvider
