@@ -65,14 +65,13 @@ namespace AirRadioDemo.Controls
             }
 
             int barLeft = lampWidth + 6;
-            // Despite its name this is the width of the bar area, not a right edge, and never less
-            // than 20 pixels.
-            int barRight = Math.Max(20, bounds.Width - barLeft - 8);
+            // The width of the bar area, never less than 20 pixels.
+            int barWidth = Math.Max(20, bounds.Width - barLeft - 8);
             // Two bars share the height minus 14 pixels of padding; at the 44 pixel minimum each
             // bar is 15 pixels high.
             int barHeight = Math.Max(6, (bounds.Height - 14) / 2);
-            DrawBar(e.Graphics, "LEFT", leftLevel, barLeft, 6, barRight, barHeight);
-            DrawBar(e.Graphics, "RIGHT", rightLevel, barLeft, 8 + barHeight, barRight, barHeight);
+            DrawBar(e.Graphics, "LEFT", leftLevel, barLeft, 6, barWidth, barHeight);
+            DrawBar(e.Graphics, "RIGHT", rightLevel, barLeft, 8 + barHeight, barWidth, barHeight);
         }
 
         private static void DrawBar(Graphics graphics, string label, float level, int x, int y, int width, int height)
