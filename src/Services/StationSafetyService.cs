@@ -170,7 +170,7 @@ namespace AirRadioDemo.Services
                 string folder = Path.Combine(baseDirectory, "Logs");
                 Directory.CreateDirectory(folder);
                 string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + Safe(eventType) + "\t" + Safe(details) + Environment.NewLine;
-                File.AppendAllText(Path.Combine(folder, "QuaraNo-events-" + DateTime.Now.ToString("yyyy-MM") + ".log"), line, System.Text.Encoding.UTF8);
+                File.AppendAllText(Path.Combine(folder, "QuaraNo-events-" + DateTime.Now.ToString("yyyy-MM") + ".log"), line, Encoding.UTF8);
             }
             catch { }
         }
@@ -197,7 +197,7 @@ namespace AirRadioDemo.Services
         /// Results are built into a list inside the try so that a folder access error is caught
         /// here and yields an empty sequence.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<string> EnumerateAudio(string folder)
+        private static IEnumerable<string> EnumerateAudio(string folder)
         {
             if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return Enumerable.Empty<string>();
             string[] extensions = { ".mp3", ".wav", ".wma", ".m4a", ".aac" };
