@@ -34,20 +34,20 @@ namespace AirRadioDemo
             }
         }
 
-        private sealed partial class aw
+        private sealed partial class ArtworkLookup
         {
-            internal sealed partial class ax
+            internal sealed partial class FoundArtwork
             {
-                public void wl()
+                public void Show()
                 {
                     // Deck names are matched case-insensitively; anything other than "B" is
                     // treated as deck A.
-                    bool deckB = string.Equals(wk.deck, "B", StringComparison.OrdinalIgnoreCase);
-                    int currentRequest = deckB ? wk.wi.deckArtworkRequestB : wk.wi.deckArtworkRequestA;
-                    LogoBox box = deckB ? wk.wi.deckArtworkB : wk.wi.deckArtworkA;
+                    bool deckB = string.Equals(lookup.deck, "B", StringComparison.OrdinalIgnoreCase);
+                    int currentRequest = deckB ? lookup.form.deckArtworkRequestB : lookup.form.deckArtworkRequestA;
+                    LogoBox box = deckB ? lookup.form.deckArtworkB : lookup.form.deckArtworkA;
                     // A newer artwork request for this deck has replaced this one, or the box is
                     // gone, so this image will never be shown and is disposed here.
-                    if (wk.request != currentRequest || box == null)
+                    if (lookup.request != currentRequest || box == null)
                     {
                         if (image != null) image.Dispose();
                         return;

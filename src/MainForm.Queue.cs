@@ -26,15 +26,15 @@ namespace AirRadioDemo
         /// </summary>
         private Point queueDragStart;
 
-        private sealed partial class aw
+        private sealed partial class ArtworkLookup
         {
             internal string deck;
-            internal MainForm wi;
+            internal MainForm form;
             internal int request;
 
-            internal sealed partial class ax
+            internal sealed partial class FoundArtwork
             {
-                internal aw wk;
+                internal ArtworkLookup lookup;
                 internal Image image;
                 internal string source;
             }
