@@ -535,7 +535,7 @@ namespace AirRadioDemo
                 monitorAudio.Stop();
                 // The broadcast player is only torn down when no broadcast is requested, so a
                 // pending go-live survives.
-                if (!broadcastRequested) { audio.SetVolume(StartupModeBroadcast, 0); audio.Stop(StartupModeBroadcast); audio.ClosePlayer(StartupModeBroadcast); }
+                if (!broadcastRequested) { audio.SetVolume("BROADCAST", 0); audio.Stop("BROADCAST"); audio.ClosePlayer("BROADCAST"); }
                 audio.ClosePlayer("A");
                 audio.ClosePlayer("B");
             }

@@ -43,8 +43,8 @@ namespace AirRadioDemo
             monitorAudio.Stop();
             if (keepBroadcastRequest)
             {
-                audio.Stop(StartupModeBroadcast);
-                audio.ClosePlayer(StartupModeBroadcast);
+                audio.Stop("BROADCAST");
+                audio.ClosePlayer("BROADCAST");
                 // Closing the player invalidates any standby, so the standby flags and times are
                 // reset again after the close.
                 broadcastStandby = false;
@@ -171,7 +171,7 @@ namespace AirRadioDemo
 
             if (broadcasting)
             {
-                if (audio.IsPlaying(StartupModeBroadcast))
+                if (audio.IsPlaying("BROADCAST"))
                 {
                     broadcastNotPlayingSince = DateTime.MinValue;
                     return;
@@ -204,7 +204,7 @@ namespace AirRadioDemo
             if (!broadcasting) return;
             if (broadcastWaitingForAudio)
             {
-                if (!audio.IsPlaying(StartupModeBroadcast))
+                if (!audio.IsPlaying("BROADCAST"))
                 {
                     KeepProgramAliveDuringBroadcastBuffer();
                     return;
@@ -230,7 +230,7 @@ namespace AirRadioDemo
             broadcastBufferAfterSpots = false;
             broadcastFadeIn = false;
             nextBroadcastFadeStep = now;
-            audio.SetVolume(StartupModeBroadcast, 1000);
+            audio.SetVolume("BROADCAST", 1000);
             if (!string.IsNullOrEmpty(broadcastFadeOutDeck))
             {
                 audio.Stop(broadcastFadeOutDeck);
@@ -250,7 +250,7 @@ namespace AirRadioDemo
             broadcastBufferAfterSpots = false;
             broadcastFadeIn = false;
             nextBroadcastFadeStep = now;
-            audio.SetVolume(StartupModeBroadcast, 1000);
+            audio.SetVolume("BROADCAST", 1000);
             audio.Stop("A/B");
             activeDeck = null;
             nextDeck = "A";
@@ -423,8 +423,8 @@ namespace AirRadioDemo
             }
             // Each pass mutes the player again, so a reopened or restarted player cannot leak
             // stream audio onto the air.
-            audio.SetVolume(StartupModeBroadcast, 0);
-            string mode = audio.GetMode(StartupModeBroadcast);
+            audio.SetVolume("BROADCAST", 0);
+            string mode = audio.GetMode("BROADCAST");
             if (IsBroadcastStandbyReadyMode(mode))
             {
                 broadcastStandbyRetryAt = DateTime.MinValue;
@@ -443,8 +443,8 @@ namespace AirRadioDemo
             {
                 return;
             }
-            audio.Play(StartupModeBroadcast);
-            audio.SetVolume(StartupModeBroadcast, 0);
+            audio.Play("BROADCAST");
+            audio.SetVolume("BROADCAST", 0);
             // The first failure starts a 2-second grace period. If the player is still not ready
             // after that, it is fully reloaded.
             if (broadcastStandbyRetryAt == DateTime.MinValue)
@@ -470,10 +470,10 @@ namespace AirRadioDemo
             if (broadcasting || broadcastStandby) return;
             broadcastSettings = NormalizeBroadcastSettings(broadcastSettings);
             if (broadcastSettings == null || string.IsNullOrWhiteSpace(broadcastSettings.StreamUrl)) return;
-            audio.ClosePlayer(StartupModeBroadcast);
-            audio.LoadStream(StartupModeBroadcast, broadcastSettings.StreamUrl, broadcastSettings.StreamName);
-            audio.SetVolume(StartupModeBroadcast, 0);
-            audio.Play(StartupModeBroadcast);
+            audio.ClosePlayer("BROADCAST");
+            audio.LoadStream("BROADCAST", broadcastSettings.StreamUrl, broadcastSettings.StreamName);
+            audio.SetVolume("BROADCAST", 0);
+            audio.Play("BROADCAST");
             broadcastStandby = true;
             broadcastStandbyStartedAt = now;
             broadcastStandbyRetryAt = DateTime.MinValue;
@@ -492,14 +492,14 @@ namespace AirRadioDemo
             broadcastSettings = NormalizeBroadcastSettings(broadcastSettings);
             if (broadcastSettings == null || string.IsNullOrWhiteSpace(broadcastSettings.StreamUrl)) return;
 
-            audio.SetVolume(StartupModeBroadcast, 0);
-            string mode = audio.GetMode(StartupModeBroadcast);
+            audio.SetVolume("BROADCAST", 0);
+            string mode = audio.GetMode("BROADCAST");
             if (IsBroadcastPlayerLoadedMode(mode))
             {
                 if (!IsBroadcastStandbyReadyMode(mode))
                 {
-                    audio.Play(StartupModeBroadcast);
-                    audio.SetVolume(StartupModeBroadcast, 0);
+                    audio.Play("BROADCAST");
+                    audio.SetVolume("BROADCAST", 0);
                 }
                 broadcastStandby = true;
                 // Backdating by 700 ms makes IsBroadcastStandbyReady accept an already playing
@@ -534,8 +534,8 @@ namespace AirRadioDemo
                 return;
             }
 
-            audio.SetVolume(StartupModeBroadcast, 0);
-            if (audio.IsPlaying(StartupModeBroadcast))
+            audio.SetVolume("BROADCAST", 0);
+            if (audio.IsPlaying("BROADCAST"))
             {
                 broadcastStandbyRetryAt = DateTime.MinValue;
                 return;
@@ -723,8 +723,8 @@ namespace AirRadioDemo
             broadcastStandbyRetryAt = DateTime.MinValue;
             broadcastWaitingForAudio = false;
             broadcastFadeIn = false;
-            audio.Stop(StartupModeBroadcast);
-            audio.ClosePlayer(StartupModeBroadcast);
+            audio.Stop("BROADCAST");
+            audio.ClosePlayer("BROADCAST");
         }
 
         /// <summary>
@@ -734,7 +734,7 @@ namespace AirRadioDemo
         {
             if (!broadcastStandby || broadcastStandbyStartedAt == DateTime.MinValue) return false;
             if (now.Subtract(broadcastStandbyStartedAt).TotalMilliseconds < 700) return false;
-            string mode = audio.GetMode(StartupModeBroadcast);
+            string mode = audio.GetMode("BROADCAST");
             return IsBroadcastStandbyReadyMode(mode);
         }
 
@@ -855,14 +855,14 @@ namespace AirRadioDemo
 
             if (broadcasting)
             {
-                audio.SetVolume(StartupModeBroadcast, 0);
+                audio.SetVolume("BROADCAST", 0);
                 broadcastStandby = true;
                 broadcastStandbyStartedAt = now.AddMilliseconds(-700);
                 broadcastStandbyRetryAt = DateTime.MinValue;
             }
             else if (broadcastStandby)
             {
-                audio.SetVolume(StartupModeBroadcast, 0);
+                audio.SetVolume("BROADCAST", 0);
                 if (broadcastStandbyStartedAt == DateTime.MinValue) broadcastStandbyStartedAt = now;
                 broadcastStandbyRetryAt = DateTime.MinValue;
             }
@@ -913,7 +913,7 @@ namespace AirRadioDemo
             {
                 bool ready = IsBroadcastStandbyReady(now);
                 broadcastStartButton.Text = ready ? (broadcastBlinkOn ? "STREAM READY" : "HOT STANDBY") : (broadcastBlinkOn ? "STREAM WARMUP" : "HOT STANDBY");
-                broadcastStartButton.BackColor = ready ? (broadcastBlinkOn ? Color.FromArgb(0, 132, 120) : Color.FromArgb(0, 96, 80)) : (broadcastBlinkOn ? Color.FromArgb(48, 92, 128) : Color.FromArgb(QueueTarget, 60, 92));
+                broadcastStartButton.BackColor = ready ? (broadcastBlinkOn ? Color.FromArgb(0, 132, 120) : Color.FromArgb(0, 96, 80)) : (broadcastBlinkOn ? Color.FromArgb(48, 92, 128) : Color.FromArgb(28, 60, 92));
                 broadcastStartButton.ForeColor = Color.White;
                 return;
             }
@@ -937,7 +937,7 @@ namespace AirRadioDemo
 
             if (broadcastRequested && broadcasting)
             {
-                bool live = audio.IsPlaying(StartupModeBroadcast);
+                bool live = audio.IsPlaying("BROADCAST");
                 broadcastStartButton.Text = live ? (broadcastBlinkOn ? "BROADCAST ON AIR" : "AUDIO LIVE") : "BROADCAST BUFFER";
                 broadcastStartButton.BackColor = live ? (broadcastBlinkOn ? Color.FromArgb(0, 205, 92) : Color.FromArgb(0, 112, 62)) : Color.FromArgb(170, 124, 0);
                 broadcastStartButton.ForeColor = live && !broadcastBlinkOn ? Color.Gold : Color.White;

@@ -114,7 +114,7 @@ namespace AirRadioDemo {
                 fading = false;
                 monitorAudio.Stop();
                 audio.Stop("A/B");
-                audio.Stop(StartupModeBroadcast);
+                audio.Stop("BROADCAST");
                 // Every failure in this block is ignored, so ConfirmExitLogout always reaches
                 // Close even if an audio device throws.
                 audio.CloseAll();
@@ -165,7 +165,7 @@ namespace AirRadioDemo {
                 RowHeadersVisible = false,
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None,
-                BackgroundColor = Color.FromArgb(7, FixedGridRowHeight, 41),
+                BackgroundColor = Color.FromArgb(7, 24, 41),
                 BorderStyle = BorderStyle.None,
                 EnableHeadersVisualStyles = false
             };
@@ -206,7 +206,7 @@ namespace AirRadioDemo {
             grid.GridColor = Color.FromArgb(3, 18, 36);
             grid.DefaultCellStyle.BackColor = QueueDarkBlue;
             grid.DefaultCellStyle.ForeColor = Color.White;
-            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(NewEntryDays, 82, 137);
+            grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(15, 82, 137);
             grid.DefaultCellStyle.SelectionForeColor = Color.White;
             grid.AlternatingRowsDefaultCellStyle.BackColor = QueueDarkBlueAlt;
             grid.ColumnHeadersDefaultCellStyle.BackColor = QueueDarkBlueHeader;
@@ -259,7 +259,7 @@ namespace AirRadioDemo {
         /// the cell size.
         /// </summary>
         private Button AddButtonCell(TableLayoutPanel table, string text, EventHandler click, Color color, int column, int row) {
-            Button b = Btn(text, click, color, 100, QueueTarget);
+            Button b = Btn(text, click, color, 100, 28);
             b.Dock = DockStyle.Fill;
             b.Margin = new Padding(2);
             b.Font = new Font("Segoe UI Semibold", 8, FontStyle.Bold);
@@ -271,7 +271,7 @@ namespace AirRadioDemo {
         /// Same as AddButtonCell, but the button spans columnSpan columns starting at column.
         /// </summary>
         private Button AddButtonCellSpan(TableLayoutPanel table, string text, EventHandler click, Color color, int column, int row, int columnSpan) {
-            Button b = Btn(text, click, color, 100, QueueTarget);
+            Button b = Btn(text, click, color, 100, 28);
             b.Dock = DockStyle.Fill;
             b.Margin = new Padding(2);
             b.Font = new Font("Segoe UI Semibold", 8, FontStyle.Bold);
@@ -354,7 +354,7 @@ namespace AirRadioDemo {
             var clockPanel = new Panel {
                 Dock = DockStyle.Right,
                 Width = 142,
-                BackColor = Color.FromArgb(7, FixedGridRowHeight, 41),
+                BackColor = Color.FromArgb(7, 24, 41),
                 Margin = new Padding(4, 0, 0, 0),
                 Padding = new Padding(0)
             };
@@ -363,7 +363,7 @@ namespace AirRadioDemo {
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
                 RowCount = 1,
-                BackColor = Color.FromArgb(7, FixedGridRowHeight, 41),
+                BackColor = Color.FromArgb(7, 24, 41),
                 Margin = new Padding(0),
                 Padding = new Padding(0)
             };
@@ -378,7 +378,7 @@ namespace AirRadioDemo {
                 Font = new Font("Segoe UI Semibold", 15, FontStyle.Bold),
                 TextAlign = ContentAlignment.MiddleRight,
                 BorderStyle = BorderStyle.None,
-                BackColor = Color.FromArgb(7, FixedGridRowHeight, 41),
+                BackColor = Color.FromArgb(7, 24, 41),
                 Margin = new Padding(0),
                 Padding = new Padding(0, 2, 0, 2),
                 AutoSize = false,
@@ -393,7 +393,7 @@ namespace AirRadioDemo {
                 Font = new Font("Segoe UI Semibold", 15, FontStyle.Bold),
                 TextAlign = ContentAlignment.MiddleLeft,
                 BorderStyle = BorderStyle.None,
-                BackColor = Color.FromArgb(7, FixedGridRowHeight, 41),
+                BackColor = Color.FromArgb(7, 24, 41),
                 Margin = new Padding(0),
                 Padding = new Padding(0, 2, 0, 2),
                 AutoSize = false,

@@ -537,7 +537,7 @@ namespace AirRadioDemo
 
         private void UpdateBroadcastSignalMeter(DateTime now)
         {
-            bool streaming = broadcasting && audio.IsPlaying(StartupModeBroadcast);
+            bool streaming = broadcasting && audio.IsPlaying("BROADCAST");
             if (broadcastMeter != null)
             {
                 broadcastMeter.BlinkOn = streaming && (now.Millisecond < 500);

@@ -48,10 +48,10 @@ namespace AirRadioDemo
             queueGrid.Columns.Add("No", "#"); queueGrid.Columns.Add("Artist", "ARTIST"); queueGrid.Columns.Add("Title", "TITLE"); queueGrid.Columns.Add("Category", "CATEGORY");
             queueGrid.ColumnHeadersDefaultCellStyle.BackColor = QueueDarkBlueHeader;
             queueGrid.ColumnHeadersDefaultCellStyle.SelectionBackColor = QueueDarkBlueHeader;
-            // The width from QueueTarget is overwritten by the next line. What matters is that
+            // The first width of 28 is overwritten by the next line. What matters is that
             // AutoSizeMode is None, so the "#" column keeps a fixed 38 px and the fill weight
             // below doesn't stretch it.
-            queueGrid.Columns[0].Width = QueueTarget; queueGrid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+            queueGrid.Columns[0].Width = 28; queueGrid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
             queueGrid.Columns[0].Width = 38;
             queueGrid.Columns[0].FillWeight = 7;
             // The fill weights 27/46/20 split the space left after the "#" column in proportion.
@@ -87,9 +87,9 @@ namespace AirRadioDemo
             queueTable.Controls.Add(queueGrid, 0, 0); queueTable.Controls.Add(historyGrid, 1, 0);
             queueGrid.CellDoubleClick += delegate { PlaySelectedQueueTrack(); };
             queueGrid.MouseDown += QueueMouseDown; queueGrid.MouseMove += QueueMouseMove; queueGrid.DragOver += QueueDragOver; queueGrid.DragDrop += QueueDragDrop; queueGrid.AllowDrop = true;
-            // The banner is hidden until something shows it. Its height uses QueueTarget so it
+            // The banner is hidden until something shows it. Its 28 px height
             // lines up with the library search header.
-            spotOnAirBanner = new Label { Dock = DockStyle.Top, Height = QueueTarget, Visible = false, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold), ForeColor = Color.White, BackColor = Green };
+            spotOnAirBanner = new Label { Dock = DockStyle.Top, Height = 28, Visible = false, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold), ForeColor = Color.White, BackColor = Green };
             var queueBar = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 44, ColumnCount = 7, RowCount = 1, BackColor = QueueDarkBlue, Padding = Padding.Empty, Margin = Padding.Empty };
             // Six equal columns of 13.666667% plus a last one of 18% add up to 100%. The wider
             // last column holds the mic voice meter.
@@ -115,16 +115,16 @@ namespace AirRadioDemo
             Panel libInner;
             var libPanel = Section("MUSIC DATABASE", out libInner, out libraryTitle);
             var filterBar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Color.FromArgb(10, 29, 49) };
-            var searchHeader = new Panel { Dock = DockStyle.Top, Height = QueueTarget, BackColor = Color.White };
+            var searchHeader = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = Color.White };
             // Every keystroke rebuilds the library list and then selects the first match. The
             // order matters, because selecting first would act on the old rows.
             search = new TextBox { Dock = DockStyle.Fill, Height = 26, BorderStyle = BorderStyle.FixedSingle }; search.TextChanged += delegate { RefreshLibrary(); SelectFirstMatchingLibraryTrack(); };
             // The width is fixed at 280 px on the right, so the category combo fills whatever is
             // left in the header.
-            libraryCountLabel = new StableLabel { Dock = DockStyle.Right, Width = 280, Height = QueueTarget, BackColor = Color.White, ForeColor = Color.FromArgb(10, 29, 49), TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(4, 0, 10, 0), Font = new Font("Segoe UI Semibold", 9, FontStyle.Bold) };
+            libraryCountLabel = new StableLabel { Dock = DockStyle.Right, Width = 280, Height = 28, BackColor = Color.White, ForeColor = Color.FromArgb(10, 29, 49), TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(4, 0, 10, 0), Font = new Font("Segoe UI Semibold", 9, FontStyle.Bold) };
             var searchBar = new Panel { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(10, 29, 49) };
             var reloadButton = Btn("RELOAD ALL", ReloadAllLibrary, Color.FromArgb(0, 132, 120), 105, 26); reloadButton.Dock = DockStyle.Right; reloadButton.Margin = Padding.Empty;
-            categoryFilter = new ComboBox { Dock = DockStyle.Fill, Height = QueueTarget, DropDownStyle = ComboBoxStyle.DropDownList }; categoryFilter.SelectedIndexChanged += delegate { RefreshLibrary(); };
+            categoryFilter = new ComboBox { Dock = DockStyle.Fill, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList }; categoryFilter.SelectedIndexChanged += delegate { RefreshLibrary(); };
             // The Fill control (categoryFilter) is added before the right-docked label. Because of
             // reverse docking order, the label takes its 280 px first.
             searchHeader.Controls.Add(categoryFilter);
@@ -198,10 +198,9 @@ namespace AirRadioDemo
             modeControls.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
             modeControls.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
             autoButton = ModeButton("AUTO PILOT", AutoMode, Color.FromArgb(148, 76, 12));
-            // The manual button's caption comes from StartupModeManual rather than a literal
-            // string. Columns are not in call order: auto is in column 0, commercial in 1, manual
-            // in 2 and settings in 3.
-            manualButton = ModeButton(StartupModeManual, ManualMode, Green);
+            // Columns are not in call order: auto is in column 0, commercial in 1, manual in 2 and
+            // settings in 3.
+            manualButton = ModeButton("MANUAL", ManualMode, Green);
             modeControls.Controls.Add(autoButton, 0, 0);
             modeControls.Controls.Add(manualButton, 2, 0);
             var cmdButton = ModeButton("COMMERCIAL", OpenCommercials, Color.FromArgb(148, 76, 12));

@@ -145,7 +145,7 @@ namespace AirRadioDemo
         private void AddSelectedToQueue()
         {
             var selectedSongs = SelectedSongs().ToList();
-            AddSongsFirst(selectedSongs, StartupModeManual);
+            AddSongsFirst(selectedSongs, "MANUAL");
             Say("Added " + selectedSongs.Count + " tracks first in queue");
         }
 

@@ -37,7 +37,7 @@ namespace AirRadioDemo
                 grid.DefaultCellStyle = styles[0].Clone();
                 grid.AlternatingRowsDefaultCellStyle = styles[1].Clone();
                 grid.ColumnHeadersDefaultCellStyle = styles[2].Clone();
-                grid.BackgroundColor = grid == libraryGrid ? Color.FromArgb(7, FixedGridRowHeight, 41) : QueueDarkBlue;
+                grid.BackgroundColor = grid == libraryGrid ? Color.FromArgb(7, 24, 41) : QueueDarkBlue;
                 grid.GridColor = grid == queueGrid ? Color.FromArgb(25, 145, 190) : Color.FromArgb(8, 32, 55);
             }
 
@@ -965,18 +965,18 @@ namespace AirRadioDemo
                 {
                     // Standby already has the stream loaded, so it is only restarted at zero
                     // volume.
-                    audio.SetVolume(StartupModeBroadcast, 0);
-                    audio.Play(StartupModeBroadcast);
+                    audio.SetVolume("BROADCAST", 0);
+                    audio.Play("BROADCAST");
                 }
                 else
                 {
                     // Any stale relay player is closed before the stream is reopened, then kept
                     // silent until buffered audio fades in.
-                    audio.ClosePlayer(StartupModeBroadcast);
-                    audio.LoadStream(StartupModeBroadcast, broadcastSettings.StreamUrl, broadcastSettings.StreamName);
-                    audio.SetVolume(StartupModeBroadcast, 0);
-                    audio.Play(StartupModeBroadcast);
-                    audio.SetVolume(StartupModeBroadcast, 0);
+                    audio.ClosePlayer("BROADCAST");
+                    audio.LoadStream("BROADCAST", broadcastSettings.StreamUrl, broadcastSettings.StreamName);
+                    audio.SetVolume("BROADCAST", 0);
+                    audio.Play("BROADCAST");
+                    audio.SetVolume("BROADCAST", 0);
                 }
                 if (!broadcastBufferAfterSpots)
                 {
@@ -987,8 +987,8 @@ namespace AirRadioDemo
             }
             else
             {
-                audio.Play(StartupModeBroadcast);
-                audio.SetVolume(StartupModeBroadcast, 1000);
+                audio.Play("BROADCAST");
+                audio.SetVolume("BROADCAST", 1000);
             }
             UpdateMode();
             UpdateBroadcastButton(now);

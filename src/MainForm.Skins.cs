@@ -57,7 +57,7 @@ namespace AirRadioDemo
             AddSkinNavigation("ON AIR", FocusOnAirDeck, Color.FromArgb(220,38,38));
             AddSkinNavigation("DASHBOARD", FocusDashboard, Color.FromArgb(0,145,190));
             AddSkinNavigation("AUTO", AutoMode, Color.FromArgb(0,145,190));
-            AddSkinNavigation(StartupModeManual, ManualMode, Color.FromArgb(82,74,160));
+            AddSkinNavigation("MANUAL", ManualMode, Color.FromArgb(82,74,160));
             // Null checks keep these buttons usable before the grids are created.
             AddSkinNavigation("PLAYLIST", delegate(object sender, EventArgs e) { if (queueGrid != null) { queueGrid.Focus(); } }, Color.FromArgb(14,116,144));
             AddSkinNavigation("MUSIC", delegate(object sender, EventArgs e) { if (libraryGrid != null) { libraryGrid.Focus(); } }, Color.FromArgb(14,116,144));
@@ -169,7 +169,7 @@ namespace AirRadioDemo
         {
             if (pic == "AIRFLOW PRO")
             {
-                AddReferenceHotspot(new Rectangle(0,56,148,51), design, FocusDashboard, StartupModeBroadcast);
+                AddReferenceHotspot(new Rectangle(0,56,148,51), design, FocusDashboard, "BROADCAST");
                 AddReferenceHotspot(new Rectangle(0,107,148,49), design, delegate { queueGrid.Focus(); }, "PLAYLISTS");
                 AddReferenceHotspot(new Rectangle(0,156,148,48), design, delegate { libraryGrid.Focus(); }, "MEDIA");
                 AddReferenceHotspot(new Rectangle(0,204,148,49), design, OpenSchedule, "SCHEDULE");
@@ -178,7 +178,7 @@ namespace AirRadioDemo
             }
             else if (pic == "AIRWAVE PRO")
             {
-                AddReferenceHotspot(new Rectangle(0,QueueTarget,82,51), design, FocusOnAirDeck, "ON AIR");
+                AddReferenceHotspot(new Rectangle(0,28,82,51), design, FocusOnAirDeck, "ON AIR");
                 AddReferenceHotspot(new Rectangle(0,79,82,50), design, delegate { queueGrid.Focus(); }, "PLAYLIST");
                 AddReferenceHotspot(new Rectangle(0,129,82,50), design, OpenSpots, "SPOTS");
                 AddReferenceHotspot(new Rectangle(0,179,82,51), design, OpenSchedule, "SCHEDULE");
@@ -203,7 +203,7 @@ namespace AirRadioDemo
         private void AddAirflowHotspots(Size d)
         {
             AddReferenceHotspot(new Rectangle(1032,114,126,29), d, AutoMode, "AUTO");
-            AddReferenceHotspot(new Rectangle(1158,114,126,29), d, ManualMode, StartupModeManual);
+            AddReferenceHotspot(new Rectangle(1158,114,126,29), d, ManualMode, "MANUAL");
             AddReferenceHotspot(new Rectangle(174,645,45,52), d, PlayA, "PLAY");
             AddReferenceHotspot(new Rectangle(222,645,44,52), d, PauseA, "PAUSE");
             AddReferenceHotspot(new Rectangle(270,645,44,52), d, StopA, "STOP");
@@ -219,7 +219,7 @@ namespace AirRadioDemo
             AddReferenceHotspot(new Rectangle(765,261,72,33), d, PlayB, "PLAY B");
             AddReferenceHotspot(new Rectangle(840,261,72,33), d, PauseB, "PAUSE B");
             AddReferenceHotspot(new Rectangle(916,261,62,33), d, StopB, "STOP B");
-            AddReferenceHotspot(new Rectangle(625,288,55,FixedGridRowHeight), d, AutoMode, "AUTO");
+            AddReferenceHotspot(new Rectangle(625,288,55,24), d, AutoMode, "AUTO");
             AddReferenceHotspot(new Rectangle(895,312,390,294), d, OpenSchedule, "SCHEDULE");
             AddReferenceLiveLabels(new Rectangle(218,67,285,44), new Rectangle(218,108,285,26), new Rectangle(463,75,78,55), d, Color.FromArgb(5,20,29), Color.FromArgb(25,211,198));
         }
@@ -234,13 +234,13 @@ namespace AirRadioDemo
             AddReferenceHotspot(new Rectangle(1016,267,40,39), d, StopB, "STOP B");
             AddReferenceHotspot(new Rectangle(1074,267,40,39), d, NextMix, "NEXT B");
             AddReferenceHotspot(new Rectangle(13,474,116,45), d, AutoMode, "AUTO");
-            AddReferenceHotspot(new Rectangle(13,525,116,45), d, ManualMode, StartupModeManual);
-            AddReferenceHotspot(new Rectangle(13,575,116,47), d, FocusDashboard, StartupModeBroadcast);
+            AddReferenceHotspot(new Rectangle(13,525,116,45), d, ManualMode, "MANUAL");
+            AddReferenceHotspot(new Rectangle(13,575,116,47), d, FocusDashboard, "BROADCAST");
             AddReferenceHotspot(new Rectangle(550,685,70,45), d, NextMix, "TAKE");
             // DROP stops whichever deck is active and does nothing when no deck is active.
             AddReferenceHotspot(new Rectangle(623,685,72,45), d, delegate { if (!string.IsNullOrEmpty(activeDeck)) { audio.Stop(activeDeck); } }, "DROP");
             AddReferenceHotspot(new Rectangle(1017,383,278,266), d, OpenSchedule, "SCHEDULE");
-            AddReferenceLiveLabels(new Rectangle(625,149,220,42), new Rectangle(625,188,220,QueueTarget), new Rectangle(625,215,150,38), d, Color.FromArgb(43, FixedGridRowHeight, 63), Color.FromArgb(247,42,83));
+            AddReferenceLiveLabels(new Rectangle(625,149,220,42), new Rectangle(625,188,220,28), new Rectangle(625,215,150,38), d, Color.FromArgb(43, 24, 63), Color.FromArgb(247,42,83));
         }
         /// <summary>
         /// Hotspots are transparent, textless buttons over the painted skin. The design-space
@@ -393,12 +393,12 @@ namespace AirRadioDemo
                 Text = "ON AIR", Dock = DockStyle.Top, Height = 48,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font("Segoe UI Semibold", 18F, FontStyle.Bold),
-                ForeColor = Color.White, BackColor = Color.FromArgb(145,20,QueueTarget)
+                ForeColor = Color.White, BackColor = Color.FromArgb(145,20,28)
             };
             skinBroadcastMeter = new BroadcastSignalMeter { Dock = DockStyle.Fill, Margin = new Padding(8) };
             FlowLayoutPanel modes = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, FlowDirection = FlowDirection.LeftToRight };
             modes.Controls.Add(Btn("AUTO", AutoMode, Color.FromArgb(0,145,190), 86,36));
-            modes.Controls.Add(Btn(StartupModeManual, ManualMode, Color.FromArgb(82,74,160), 86,36));
+            modes.Controls.Add(Btn("MANUAL", ManualMode, Color.FromArgb(82,74,160), 86,36));
             // The Fill meter is added first so the bottom mode bar and the top label claim their
             // edges before it fills the rest.
             panel.Controls.Add(skinBroadcastMeter);

@@ -321,8 +321,8 @@ namespace AirRadioDemo
         {
             if (skinHeader == null || skinSidebar == null || skinTitle == null || skinStatus == null) return;
             Color body, sidebar, accent, danger;
-            if (pic == "AIRFLOW PRO") { body = Color.FromArgb(3, 17, 29); sidebar = Color.FromArgb(5, FixedGridRowHeight, 40); accent = Color.FromArgb(0, 202, 232); danger = Color.FromArgb(248, 50, 60); }
-            else if (pic == "AIRWAVE PRO") { body = Color.FromArgb(7, 17, 25); sidebar = Color.FromArgb(8, FixedGridRowHeight, 35); accent = Color.FromArgb(20, 211, 198); danger = Color.FromArgb(235, 70, 38); }
+            if (pic == "AIRFLOW PRO") { body = Color.FromArgb(3, 17, 29); sidebar = Color.FromArgb(5, 24, 40); accent = Color.FromArgb(0, 202, 232); danger = Color.FromArgb(248, 50, 60); }
+            else if (pic == "AIRWAVE PRO") { body = Color.FromArgb(7, 17, 25); sidebar = Color.FromArgb(8, 24, 35); accent = Color.FromArgb(20, 211, 198); danger = Color.FromArgb(235, 70, 38); }
             else if (pic == "AIRCAST PRO") { body = Color.FromArgb(25, 16, 52); sidebar = Color.FromArgb(27, 20, 58); accent = Color.FromArgb(145, 80, 255); danger = Color.FromArgb(247, 42, 83); }
             else { body = Color.FromArgb(6, 17, 31); sidebar = body; accent = Color.DeepSkyBlue; danger = Color.FromArgb(220, 38, 38); }
             skinHeader.BackColor = body; skinSidebar.BackColor = sidebar; skinTitle.ForeColor = accent; skinStatus.ForeColor = danger;
@@ -354,7 +354,7 @@ namespace AirRadioDemo
                     // Alpha 110 lets the row colour show through the selection.
                     grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(110, accent);
                     grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(Math.Min(255, panel.R + 6), Math.Min(255, panel.G + 7), Math.Min(255, panel.B + 9));
-                    grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(Math.Min(255, panel.R + 12), Math.Min(255, panel.G + 18), Math.Min(255, panel.B + FixedGridRowHeight));
+                    grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(Math.Min(255, panel.R + 12), Math.Min(255, panel.G + 18), Math.Min(255, panel.B + 24));
                     grid.ColumnHeadersDefaultCellStyle.ForeColor = accent;
                 }
                 else if (child is Button button)
@@ -409,7 +409,7 @@ namespace AirRadioDemo
             }
             else if (theme == "SUNSET")
             {
-                appBg = Color.FromArgb(31, NewEntryDays, 43); panelBg = Color.FromArgb(61, 27, 72); controlBg = Color.FromArgb(91, 42, 82); text = Color.FromArgb(255, 241, 232);
+                appBg = Color.FromArgb(31, 15, 43); panelBg = Color.FromArgb(61, 27, 72); controlBg = Color.FromArgb(91, 42, 82); text = Color.FromArgb(255, 241, 232);
                 accents = new[] { Color.FromArgb(151, 55, 139), Color.FromArgb(221, 104, 55) };
             }
             else if (theme == "NEON")
@@ -419,7 +419,7 @@ namespace AirRadioDemo
             }
             else if (theme == "SILVER")
             {
-                appBg = Color.FromArgb(226, 230, 235); panelBg = Color.FromArgb(199, 205, 212); controlBg = Color.FromArgb(244, 246, 248); text = Color.FromArgb(QueueTarget, 34, 41);
+                appBg = Color.FromArgb(226, 230, 235); panelBg = Color.FromArgb(199, 205, 212); controlBg = Color.FromArgb(244, 246, 248); text = Color.FromArgb(28, 34, 41);
                 accents = new[] { Color.FromArgb(93, 105, 118), Color.FromArgb(145, 157, 169) };
             }
             else if (theme == "GOLD")
