@@ -372,7 +372,7 @@ namespace AirRadioDemo
                 bool pendingSpotBreak = ShouldWaitForPendingScheduledSpotBreak();
                 // 650 ms past the reported end while still "playing" means the track finished
                 // without advancing.
-                if (remainingMs <= -650 && (queue.Count > 0 || pendingSpotBreak))
+                if (remainingMs <= -WatchdogEndGraceMilliseconds && (queue.Count > 0 || pendingSpotBreak))
                 {
                     if (pendingSpotBreak)
                     {
@@ -393,7 +393,7 @@ namespace AirRadioDemo
                 int leadMs = advanceWithoutMix ? 0 : GetCrossfadeLeadMilliseconds();
                 if (pendingSpotBreak)
                 {
-                    if (remainingMs <= -650)
+                    if (remainingMs <= -WatchdogEndGraceMilliseconds)
                     {
                         StartPendingScheduledSpotBreakAfterTrackEnd(now);
                         return;
@@ -403,11 +403,11 @@ namespace AirRadioDemo
                 {
                     if (waitForCommercialTrackEnd)
                     {
-                        if (remainingMs <= -650) { PlayNext(false); return; }
+                        if (remainingMs <= -WatchdogEndGraceMilliseconds) { PlayNext(false); return; }
                     }
                     else if (advanceWithoutMix)
                     {
-                        if (remainingMs <= -650) { PlayNext(false); return; }
+                        if (remainingMs <= -WatchdogEndGraceMilliseconds) { PlayNext(false); return; }
                     }
                     else if (remainingMs <= leadMs) { PlayNext(false); return; }
                 }

@@ -505,7 +505,7 @@ namespace AirRadioDemo
                 // Backdating by 700 ms makes IsBroadcastStandbyReady accept an already playing
                 // stream at once, since that check requires 700 ms of standby age.
                 if (IsBroadcastStandbyReadyMode(mode))
-                    broadcastStandbyStartedAt = now.AddMilliseconds(-700);
+                    broadcastStandbyStartedAt = now.AddMilliseconds(-BroadcastStandbyWarmupMilliseconds);
                 else if (broadcastStandbyStartedAt == DateTime.MinValue)
                     broadcastStandbyStartedAt = now;
                 broadcastStandbyRetryAt = DateTime.MinValue;
@@ -733,7 +733,7 @@ namespace AirRadioDemo
         private bool IsBroadcastStandbyReady(DateTime now)
         {
             if (!broadcastStandby || broadcastStandbyStartedAt == DateTime.MinValue) return false;
-            if (now.Subtract(broadcastStandbyStartedAt).TotalMilliseconds < 700) return false;
+            if (now.Subtract(broadcastStandbyStartedAt).TotalMilliseconds < BroadcastStandbyWarmupMilliseconds) return false;
             string mode = audio.GetMode("BROADCAST");
             return IsBroadcastStandbyReadyMode(mode);
         }
@@ -857,7 +857,7 @@ namespace AirRadioDemo
             {
                 audio.SetVolume("BROADCAST", 0);
                 broadcastStandby = true;
-                broadcastStandbyStartedAt = now.AddMilliseconds(-700);
+                broadcastStandbyStartedAt = now.AddMilliseconds(-BroadcastStandbyWarmupMilliseconds);
                 broadcastStandbyRetryAt = DateTime.MinValue;
             }
             else if (broadcastStandby)

@@ -434,7 +434,7 @@ namespace AirRadioDemo {
             carts = state.Carts ?? new List<CartItem>();
             queue = new BindingList<PlaylistTrack>(state.Playlist ?? new List<PlaylistTrack>());
             // Take keeps only the first 25 entries of the stored history and drops the rest.
-            history = (state.History ?? new List<PlaylistTrack>()).Take(25).ToList();
+            history = (state.History ?? new List<PlaylistTrack>()).Take(HistoryLimit).ToList();
             scheduleRules = state.ScheduleRules ?? new List<ScheduleRule>();
             spots = state.Spots ?? new List<SpotItem>();
             spotSchedules = state.SpotSchedules ?? new List<SpotScheduleItem>();
@@ -677,8 +677,8 @@ namespace AirRadioDemo {
             }
             // Song separation has a floor of 120 rather than a default. A value of 60 is raised to
             // 120, and 180 is kept.
-            if (result.SongSeparationMinutes < 120) {
-                result.SongSeparationMinutes = 120;
+            if (result.SongSeparationMinutes < MinimumSongSeparationMinutes) {
+                result.SongSeparationMinutes = MinimumSongSeparationMinutes;
             }
             if (result.CategoryRepeatLimit <= 0) {
                 result.CategoryRepeatLimit = 3;

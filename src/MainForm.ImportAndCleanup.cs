@@ -80,7 +80,7 @@ public sealed partial class MainForm : Form{
   if(history==null || autoQueue==null)return;
   // Separation window is at least 120 minutes even when the configured separation is shorter, so a
   // setting of 60 still seeds the last two hours of music.
-  var now=DateTime.Now; var sep=Math.Max(120,autoDjSettings==null?120:autoDjSettings.SongSeparationMinutes);
+  var now=DateTime.Now; var sep=Math.Max(MinimumSongSeparationMinutes,autoDjSettings==null?MinimumSongSeparationMinutes:autoDjSettings.SongSeparationMinutes);
   // Spot entries, unparseable times and entries with negative age are skipped; only music played
   // inside the window is fed to the auto queue as recently played.
   foreach(var h in history){ if(h==null||IsSpotTrack(h))continue; DateTime t; if(!TryResolveHistoryTime(h.StartTime,now,out t))continue; var age=now.Subtract(t).TotalMinutes; if(age>=0 && age<sep)autoQueue.RememberPlayed(h,t); }
