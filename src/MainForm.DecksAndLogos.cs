@@ -11,10 +11,8 @@ using NAudio.Wave;
 using AirRadioDemo.Models;
 using AirRadioDemo.Services;
 
-// QUARANO PRO - Studio UI And Broadcast Logic Centered Around The Approved Dashboard, Transport, Graph, Mix Control And Rotator
 namespace AirRadioDemo
 {
-    // Main Studio Form For QUARANO PRO Automatic Radio Player
     public sealed partial class MainForm
     {
         private void RefreshSkinLiveViews()
@@ -341,10 +339,10 @@ namespace AirRadioDemo
             {
                 // The meter is added before the mix panel. The mix panel is docked to the bottom,
                 // and the meter is docked to fill whatever space is left above it.
-                Panel decayColumn = new Panel { Dock = DockStyle.Fill };
-                decayColumn.Controls.Add(meter);
-                decayColumn.Controls.Add(CreateMixControl());
-                rightDeckContainer.Controls.Add(decayColumn, 1, 0);
+                Panel meterColumn = new Panel { Dock = DockStyle.Fill };
+                meterColumn.Controls.Add(meter);
+                meterColumn.Controls.Add(CreateMixControl());
+                rightDeckContainer.Controls.Add(meterColumn, 1, 0);
             }
             else
                 rightDeckContainer.Controls.Add(meter, 1, 0);

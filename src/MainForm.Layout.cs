@@ -167,20 +167,20 @@ namespace AirRadioDemo
             // STOP STREAM is wired to StartMyStation, not to a method named for stopping.
             broadcastStopButton = AddButtonCell(buttons, "STOP STREAM", StartMyStation, Red, 1, 5);
             broadcastStopButton.Image = LoadStreamButtonImage(); broadcastStopButton.ImageAlign = ContentAlignment.MiddleLeft; broadcastStopButton.TextImageRelation = TextImageRelation.ImageBeforeText; broadcastStopButton.Font = new Font("Segoe UI Semibold", 7.5f, FontStyle.Bold); RegisterMusicOnlyFeature(broadcastStopButton);
-            var panel3 = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 4, BackColor = Color.FromArgb(10, 29, 49), Padding = new Padding(2) };
-            for (int i = 0; i < 6; i++) panel3.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16.666666f));
-            for (int i = 0; i < 4; i++) panel3.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
-            AddButtonCell(panel3, "SCHEDULE", OpenSchedule, Color.FromArgb(148, 76, 12), 0, 0);
-            AddButtonCellSpan(panel3, "SCHEDULE INFO", OpenScheduleInfo, Color.FromArgb(0, 132, 120), 1, 0, 2);
-            AddButtonCellSpan(panel3, "CREATE PROGRAM", OpenCreateProgram, Color.FromArgb(88, 47, 150), 3, 0, 2);
-            AddButtonCell(panel3, "LIVE STREAMING", OpenLiveStreaming, Color.FromArgb(126, 63, 181), 5, 0);
-            AddButtonCellSpan(panel3, "MONITOR", MonitorSelectedSong, Color.FromArgb(46, 169, 223), 0, 1, 3);
-            AddButtonCellSpan(panel3, "STOP MONITOR", StopMonitor, Red, 3, 1, 3);
+            var scheduleJinglePanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 4, BackColor = Color.FromArgb(10, 29, 49), Padding = new Padding(2) };
+            for (int i = 0; i < 6; i++) scheduleJinglePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16.666666f));
+            for (int i = 0; i < 4; i++) scheduleJinglePanel.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
+            AddButtonCell(scheduleJinglePanel, "SCHEDULE", OpenSchedule, Color.FromArgb(148, 76, 12), 0, 0);
+            AddButtonCellSpan(scheduleJinglePanel, "SCHEDULE INFO", OpenScheduleInfo, Color.FromArgb(0, 132, 120), 1, 0, 2);
+            AddButtonCellSpan(scheduleJinglePanel, "CREATE PROGRAM", OpenCreateProgram, Color.FromArgb(88, 47, 150), 3, 0, 2);
+            AddButtonCell(scheduleJinglePanel, "LIVE STREAMING", OpenLiveStreaming, Color.FromArgb(126, 63, 181), 5, 0);
+            AddButtonCellSpan(scheduleJinglePanel, "MONITOR", MonitorSelectedSong, Color.FromArgb(46, 169, 223), 0, 1, 3);
+            AddButtonCellSpan(scheduleJinglePanel, "STOP MONITOR", StopMonitor, Red, 3, 1, 3);
             instantButtons = new Button[12];
-            // Twelve jingles fill the two bottom rows of panel3, six per row. Index i goes to
+            // Twelve jingles fill the two bottom rows of scheduleJinglePanel, six per row. Index i goes to
             // column i % 6 and row 2 + i / 6, so jingle 7 (i = 6) lands at column 0, row 3. Tag
             // holds the 0-based index for InstantClick and InstantMouseUp.
-            for (int i = 0; i < instantButtons.Length; i++) { var b = Btn("JINGLE " + (i + 1), InstantClick, Color.FromArgb(88, 47, 150), 90, 34); b.Dock = DockStyle.Fill; b.Margin = new Padding(2); b.Tag = i; b.MouseUp += InstantMouseUp; instantButtons[i] = b; panel3.Controls.Add(b, i % 6, 2 + i / 6); }
+            for (int i = 0; i < instantButtons.Length; i++) { var b = Btn("JINGLE " + (i + 1), InstantClick, Color.FromArgb(88, 47, 150), 90, 34); b.Dock = DockStyle.Fill; b.Margin = new Padding(2); b.Tag = i; b.MouseUp += InstantMouseUp; instantButtons[i] = b; scheduleJinglePanel.Controls.Add(b, i % 6, 2 + i / 6); }
             // libraryGrid is added before filterBar so the top-docked filter bar keeps its 56 px
             // and the grid fills below it.
             tableArea.Controls.Add(libraryGrid); tableArea.Controls.Add(filterBar);
@@ -212,7 +212,7 @@ namespace AirRadioDemo
             // Caps each mode button at a quarter of the panel width minus 4 px, and never below 1
             // px. For example, a 400 px panel caps each button at 96 px. A height of 0 in
             // MaximumSize leaves the height unlimited.
-            modeControls.SizeChanged += delegate { int padding = 1, widths = Math.Max(padding, modeControls.ClientSize.Width / 4 - 4); foreach (var button in new[] { autoButton, cmdButton, manualButton, settingsButton }) button.MaximumSize = new Size(widths, 0); };
+            modeControls.SizeChanged += delegate { int width = Math.Max(1, modeControls.ClientSize.Width / 4 - 4); foreach (var button in new[] { autoButton, cmdButton, manualButton, settingsButton }) button.MaximumSize = new Size(width, 0); };
             broadcastMeter = new BroadcastSignalMeter { Dock = DockStyle.Fill, Margin = new Padding(2), MinimumSize = new Size(150, 44) };
             modeControls.Controls.Add(broadcastMeter, 0, 1);
             // The signal meter spans all four columns of the second row, under the mode buttons.
@@ -228,7 +228,7 @@ namespace AirRadioDemo
             var logos = CreateStationLogoPanel(); commands.Controls.Add(logos, 2, 0);
             // The footer spans both root columns, with commands on the left and the schedule and
             // jingle panel on the right.
-            bottom.Controls.Add(commands, 0, 0); bottom.Controls.Add(panel3, 1, 0); root.SetColumnSpan(bottom, 2); root.Controls.Add(bottom, 0, 2); bottomView = bottom;
+            bottom.Controls.Add(commands, 0, 0); bottom.Controls.Add(scheduleJinglePanel, 1, 0); root.SetColumnSpan(bottom, 2); root.Controls.Add(bottom, 0, 2); bottomView = bottom;
             skinAuxView = CreateSkinAuxiliaryView();
             skinNowPlayingView = CreateSkinNowPlayingView();
             skinBroadcastView = CreateSkinBroadcastView();
