@@ -360,10 +360,10 @@ namespace AirRadioDemo
                 else if (child is Button button)
                 {
                     button.FlatStyle = FlatStyle.Flat; button.FlatAppearance.BorderSize = 1;
-                    var control = button.BackColor;
+                    var backColor = button.BackColor;
                     // Accent borders are applied only to dark buttons. Brighter buttons keep their
                     // existing border colour.
-                    if (control.GetBrightness() < .28F) button.FlatAppearance.BorderColor = Color.FromArgb(150, accent);
+                    if (backColor.GetBrightness() < .28F) button.FlatAppearance.BorderColor = Color.FromArgb(150, accent);
                     button.Font = new Font("Segoe UI Semibold", Math.Max(8F, button.Font.Size), button.Font.Style);
                 }
                 else if (child is GroupBox group) { group.ForeColor = accent; group.Font = new Font("Segoe UI Semibold", 9F, FontStyle.Bold); }
