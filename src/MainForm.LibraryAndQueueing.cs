@@ -116,7 +116,7 @@ namespace AirRadioDemo
             // excluded.
             if (song == null || song.DateAdded == DateTime.MinValue) return false;
             double ageDays = now.Subtract(song.DateAdded).TotalDays;
-            return ageDays >= 0 && ageDays <= 15.0;
+            return ageDays >= 0 && ageDays <= NewEntryDays;
         }
 
         private IEnumerable<Song> SortLibrary(IEnumerable<Song> view)
