@@ -658,7 +658,7 @@ namespace AirRadioDemo
         {
             monitorSettings = NormalizeMonitorSettings(monitorSettings);
             string mode = NormalizeAutoLevelMode(monitorSettings.AutoLevelMode);
-            if (isSpot || mode == "OFF" || song == null || !song.AudioLevelScanned || song.AudioLevelRms <= 0)
+            if (isSpot || mode == AutoLevelOff || song == null || !song.AudioLevelScanned || song.AudioLevelRms <= 0)
             {
                 return 1.0;
             }

@@ -534,7 +534,7 @@ namespace AirRadioDemo {
                 MonitorSettings = MonitorSettings.Default(),
                 MicSettings = MicSettings.Default(),
                 SafetySettings = SafetySettings.Default(),
-                StartupMode = "AUTO",
+                StartupMode = StartupModeAuto,
                 StationLogoPath = string.Empty,
                 ButtonLanguage = "EN",
                 QuaraNoFormTheme = "ORIGINAL",
@@ -627,14 +627,14 @@ namespace AirRadioDemo {
         /// "AUTO". The comparison is trimmed and case-insensitive.
         /// </summary>
         private static string NormalizeStartupMode(string mode) {
-            string upper = string.IsNullOrWhiteSpace(mode) ? "AUTO" : mode.Trim().ToUpperInvariant();
+            string upper = string.IsNullOrWhiteSpace(mode) ? StartupModeAuto : mode.Trim().ToUpperInvariant();
             if (upper == StartupModeManual) {
                 return StartupModeManual;
             }
             if (upper == StartupModeBroadcast) {
                 return StartupModeBroadcast;
             }
-            return "AUTO";
+            return StartupModeAuto;
         }
 
         private static string StartupModeLabel(string mode) {

@@ -69,12 +69,12 @@ public sealed partial class MainForm : Form{
  /// Blank or unrecognized values fall back to the classic mode; "SOFT" is accepted as classic and
  /// "PROCESSORLITE" without the underscore as processor lite.
  /// </summary>
- static string NormalizeAutoLevelMode(string value){ var s=string.IsNullOrWhiteSpace(value)? AutoLevelClassic: value.Trim().ToUpperInvariant().Replace(" ","_"); if(s=="OFF")return "OFF"; if(s=="SOFT"||s==AutoLevelClassic)return AutoLevelClassic; if(s==AutoLevelProcessorLite||s=="PROCESSORLITE")return AutoLevelProcessorLite; if(s==AutoLevelRadio)return AutoLevelRadio; return AutoLevelClassic; }
+ static string NormalizeAutoLevelMode(string value){ var s=string.IsNullOrWhiteSpace(value)? AutoLevelClassic: value.Trim().ToUpperInvariant().Replace(" ","_"); if(s==AutoLevelOff)return AutoLevelOff; if(s=="SOFT"||s==AutoLevelClassic)return AutoLevelClassic; if(s==AutoLevelProcessorLite||s=="PROCESSORLITE")return AutoLevelProcessorLite; if(s==AutoLevelRadio)return AutoLevelRadio; return AutoLevelClassic; }
  static string AutoLevelLabel(string value){ var s=NormalizeAutoLevelMode(value); if(s=="OFF")return "OFF"; if(s==AutoLevelProcessorLite)return "PROCESSOR LITE"; if(s==AutoLevelRadio)return "RADIO"; return AutoLevelClassic; }
  /// <summary>
  /// Any non-blank value other than OFF normalizes to AUTO.
  /// </summary>
- static string NormalizeAutoCueMode(string mode){ var s=string.IsNullOrWhiteSpace(mode)? "OFF": mode.Trim().ToUpperInvariant().Replace(" ","_"); return s=="OFF"?"OFF":"AUTO"; }
+ static string NormalizeAutoCueMode(string mode){ var s=string.IsNullOrWhiteSpace(mode)? AutoCueModeOff: mode.Trim().ToUpperInvariant().Replace(" ","_"); return s==AutoCueModeOff?AutoCueModeOff:AutoCueModeAuto; }
  static string AutoCueModeLabel(string mode){ var s=NormalizeAutoCueMode(mode); return s=="OFF"?"OFF":"AUTO SCAN START/END"; }
  void SeedAutoQueueRecentHistory(){
   if(history==null || autoQueue==null)return;

@@ -370,7 +370,7 @@ namespace AirRadioDemo
             var mode = NormalizeAutoCueMode(autoDjSettings == null ? null : autoDjSettings.AutoCueMode);
             // A manual run always scans, so an OFF setting is changed to AUTO here instead of just
             // marking the songs as full length.
-            if (mode == "OFF") mode = "AUTO";
+            if (mode == AutoCueModeOff) mode = AutoCueModeAuto;
             StartAutoCueScan(selected, "manual", mode);
         }
 
@@ -386,7 +386,7 @@ namespace AirRadioDemo
             // over the form that asked for it.
             var owner = sender as IWin32Window ?? this;
             if (MessageBox.Show(owner, "AUTO SCAN START/END will check ALL " + selected.Count + " music tracks. Continue?", "AUTO CUE - ALL", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-            StartAutoCueScan(selected, "all tracks", "AUTO");
+            StartAutoCueScan(selected, "all tracks", AutoCueModeAuto);
         }
 
         private void AutoCueOneTrack(object sender, EventArgs e)
@@ -396,7 +396,7 @@ namespace AirRadioDemo
             using (var form = new AirRadioDemo.Forms.TrackAutoCueSelectionForm(selected))
             {
                 if (form.ShowDialog(owner) != DialogResult.OK || form.SelectedSong == null) return;
-                StartAutoCueScan(new List<Song> { form.SelectedSong }, "selected track", "AUTO");
+                StartAutoCueScan(new List<Song> { form.SelectedSong }, "selected track", AutoCueModeAuto);
             }
         }
 
@@ -499,7 +499,7 @@ namespace AirRadioDemo
             if (targets.Count == 0) return;
             // In OFF mode nothing is scanned; the songs are kept at full length and saved straight
             // away, and this runs even while another scan is in progress.
-            if (mode == "OFF")
+            if (mode == AutoCueModeOff)
             {
                 MarkSongsImportedAsFullLength(targets);
                 SaveLibrary();

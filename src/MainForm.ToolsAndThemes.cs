@@ -32,7 +32,7 @@ namespace AirRadioDemo
                 monitorSettings = NormalizeMonitorSettings(monitorSettings);
                 // The loudness switch also drives the monitor auto-level mode, so ON selects
                 // AutoLevelRadio and OFF clears it. Both settings must change together.
-                monitorSettings.AutoLevelMode = enabled ? AutoLevelRadio : "OFF";
+                monitorSettings.AutoLevelMode = enabled ? AutoLevelRadio : AutoLevelOff;
                 SaveLibrary();
                 MessageBox.Show(this, "LUFS loudness control saved: " + (enabled ? "ON" : "OFF") + ".\n\nPlayback gain is adjusted without changing the original audio files.", "LUFS LEVEL", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

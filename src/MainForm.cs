@@ -134,7 +134,7 @@ namespace AirRadioDemo
         /// <summary>
         /// Holds one of the StartupMode values, with AUTO as the default.
         /// </summary>
-        private string startupMode = "AUTO";
+        private string startupMode = StartupModeAuto;
         private string stationLogoPath = string.Empty;
         private string commercialSpotMode = CommercialSpotModeAfterSong;
         private string buttonLanguage = "EN";
