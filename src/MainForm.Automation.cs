@@ -582,11 +582,10 @@ namespace AirRadioDemo
                 if (schedule.StartDate != DateTime.MinValue && now.Date < schedule.StartDate.Date) { continue; }
                 if (schedule.EndDate != DateTime.MinValue && now.Date > schedule.EndDate.Date) { continue; }
                 if (!IsSpotActiveForDay(schedule, now.DayOfWeek)) { continue; }
-                TimeSpan tt;
+                TimeSpan timeOfDay;
                 // Schedules with an unparseable time are skipped silently.
-                if (!TimeSpan.TryParse(schedule.Time, out tt)) { continue; }
-                DateTime scheduleDate = now.Date.Add(tt);
-                DateTime trigger = scheduleDate;
+                if (!TimeSpan.TryParse(schedule.Time, out timeOfDay)) { continue; }
+                DateTime scheduleDate = now.Date.Add(timeOfDay);
                 // A spot can only be triggered within 90 seconds of its time; if the app misses
                 // that window the spot is not played that day.
                 DateTime endWindow = scheduleDate.AddSeconds(90);
@@ -595,7 +594,7 @@ namespace AirRadioDemo
                 // Both the old date-only form and the due-key form of LastQueuedDate count as
                 // already queued.
                 bool alreadyQueuedToday = string.Equals(schedule.LastQueuedDate, dateKey, StringComparison.OrdinalIgnoreCase) || string.Equals(schedule.LastQueuedDate, dueKey, StringComparison.OrdinalIgnoreCase);
-                if (now < trigger || now > endWindow || alreadyQueuedToday || queuedSpotKeys.Contains(key) || queuedSpotKeys.Contains(dueKey) || IsSpotAlreadyQueuedOrPlaying(schedule)) { continue; }
+                if (now < scheduleDate || now > endWindow || alreadyQueuedToday || queuedSpotKeys.Contains(key) || queuedSpotKeys.Contains(dueKey) || IsSpotAlreadyQueuedOrPlaying(schedule)) { continue; }
                 due.Add(schedule);
                 queuedSpotKeys.Add(key);
                 queuedSpotKeys.Add(dueKey);

@@ -326,8 +326,7 @@ namespace AirRadioDemo
             if (queueDragIndex < 0 || queueDragIndex >= queue.Count || (e.Button & MouseButtons.Left) == 0) return;
             Size drag = SystemInformation.DragSize;
             if (Math.Abs(e.X - queueDragStart.X) < drag.Width / 2 && Math.Abs(e.Y - queueDragStart.Y) < drag.Height / 2) return;
-            int index = queueDragIndex;
-            queueGrid.DoDragDrop(index, DragDropEffects.Move);
+            queueGrid.DoDragDrop(queueDragIndex, DragDropEffects.Move);
             queueDragIndex = -1;
         }
 
