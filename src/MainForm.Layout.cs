@@ -48,10 +48,10 @@ namespace AirRadioDemo
             queueGrid.Columns.Add("No", "#"); queueGrid.Columns.Add("Artist", "ARTIST"); queueGrid.Columns.Add("Title", "TITLE"); queueGrid.Columns.Add("Category", "CATEGORY");
             queueGrid.ColumnHeadersDefaultCellStyle.BackColor = QueueDarkBlueHeader;
             queueGrid.ColumnHeadersDefaultCellStyle.SelectionBackColor = QueueDarkBlueHeader;
-            // The width from QueueTarget is overwritten by the next line. What matters is that
+            // The first width of 28 is overwritten by the next line. What matters is that
             // AutoSizeMode is None, so the "#" column keeps a fixed 38 px and the fill weight
             // below doesn't stretch it.
-            queueGrid.Columns[0].Width = QueueTarget; queueGrid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+            queueGrid.Columns[0].Width = 28; queueGrid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
             queueGrid.Columns[0].Width = 38;
             queueGrid.Columns[0].FillWeight = 7;
             // The fill weights 27/46/20 split the space left after the "#" column in proportion.
@@ -87,9 +87,9 @@ namespace AirRadioDemo
             queueTable.Controls.Add(queueGrid, 0, 0); queueTable.Controls.Add(historyGrid, 1, 0);
             queueGrid.CellDoubleClick += delegate { PlaySelectedQueueTrack(); };
             queueGrid.MouseDown += QueueMouseDown; queueGrid.MouseMove += QueueMouseMove; queueGrid.DragOver += QueueDragOver; queueGrid.DragDrop += QueueDragDrop; queueGrid.AllowDrop = true;
-            // The banner is hidden until something shows it. Its height uses QueueTarget so it
+            // The banner is hidden until something shows it. Its 28 px height
             // lines up with the library search header.
-            spotOnAirBanner = new Label { Dock = DockStyle.Top, Height = QueueTarget, Visible = false, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold), ForeColor = Color.White, BackColor = Green };
+            spotOnAirBanner = new Label { Dock = DockStyle.Top, Height = 28, Visible = false, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold), ForeColor = Color.White, BackColor = Green };
             var queueBar = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 44, ColumnCount = 7, RowCount = 1, BackColor = QueueDarkBlue, Padding = Padding.Empty, Margin = Padding.Empty };
             // Six equal columns of 13.666667% plus a last one of 18% add up to 100%. The wider
             // last column holds the mic voice meter.
@@ -115,16 +115,16 @@ namespace AirRadioDemo
             Panel libInner;
             var libPanel = Section("MUSIC DATABASE", out libInner, out libraryTitle);
             var filterBar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Color.FromArgb(10, 29, 49) };
-            var searchHeader = new Panel { Dock = DockStyle.Top, Height = QueueTarget, BackColor = Color.White };
+            var searchHeader = new Panel { Dock = DockStyle.Top, Height = 28, BackColor = Color.White };
             // Every keystroke rebuilds the library list and then selects the first match. The
             // order matters, because selecting first would act on the old rows.
             search = new TextBox { Dock = DockStyle.Fill, Height = 26, BorderStyle = BorderStyle.FixedSingle }; search.TextChanged += delegate { RefreshLibrary(); SelectFirstMatchingLibraryTrack(); };
             // The width is fixed at 280 px on the right, so the category combo fills whatever is
             // left in the header.
-            libraryCountLabel = new StableLabel { Dock = DockStyle.Right, Width = 280, Height = QueueTarget, BackColor = Color.White, ForeColor = Color.FromArgb(10, 29, 49), TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(4, 0, 10, 0), Font = new Font("Segoe UI Semibold", 9, FontStyle.Bold) };
+            libraryCountLabel = new StableLabel { Dock = DockStyle.Right, Width = 280, Height = 28, BackColor = Color.White, ForeColor = Color.FromArgb(10, 29, 49), TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(4, 0, 10, 0), Font = new Font("Segoe UI Semibold", 9, FontStyle.Bold) };
             var searchBar = new Panel { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(10, 29, 49) };
             var reloadButton = Btn("RELOAD ALL", ReloadAllLibrary, Color.FromArgb(0, 132, 120), 105, 26); reloadButton.Dock = DockStyle.Right; reloadButton.Margin = Padding.Empty;
-            categoryFilter = new ComboBox { Dock = DockStyle.Fill, Height = QueueTarget, DropDownStyle = ComboBoxStyle.DropDownList }; categoryFilter.SelectedIndexChanged += delegate { RefreshLibrary(); };
+            categoryFilter = new ComboBox { Dock = DockStyle.Fill, Height = 28, DropDownStyle = ComboBoxStyle.DropDownList }; categoryFilter.SelectedIndexChanged += delegate { RefreshLibrary(); };
             // The Fill control (categoryFilter) is added before the right-docked label. Because of
             // reverse docking order, the label takes its 280 px first.
             searchHeader.Controls.Add(categoryFilter);
@@ -167,20 +167,20 @@ namespace AirRadioDemo
             // STOP STREAM is wired to StartMyStation, not to a method named for stopping.
             broadcastStopButton = AddButtonCell(buttons, "STOP STREAM", StartMyStation, Red, 1, 5);
             broadcastStopButton.Image = LoadStreamButtonImage(); broadcastStopButton.ImageAlign = ContentAlignment.MiddleLeft; broadcastStopButton.TextImageRelation = TextImageRelation.ImageBeforeText; broadcastStopButton.Font = new Font("Segoe UI Semibold", 7.5f, FontStyle.Bold); RegisterMusicOnlyFeature(broadcastStopButton);
-            var panel3 = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 4, BackColor = Color.FromArgb(10, 29, 49), Padding = new Padding(2) };
-            for (int i = 0; i < 6; i++) panel3.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16.666666f));
-            for (int i = 0; i < 4; i++) panel3.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
-            AddButtonCell(panel3, "SCHEDULE", OpenSchedule, Color.FromArgb(148, 76, 12), 0, 0);
-            AddButtonCellSpan(panel3, "SCHEDULE INFO", OpenScheduleInfo, Color.FromArgb(0, 132, 120), 1, 0, 2);
-            AddButtonCellSpan(panel3, "CREATE PROGRAM", OpenCreateProgram, Color.FromArgb(88, 47, 150), 3, 0, 2);
-            AddButtonCell(panel3, "LIVE STREAMING", OpenLiveStreaming, Color.FromArgb(126, 63, 181), 5, 0);
-            AddButtonCellSpan(panel3, "MONITOR", MonitorSelectedSong, Color.FromArgb(46, 169, 223), 0, 1, 3);
-            AddButtonCellSpan(panel3, "STOP MONITOR", StopMonitor, Red, 3, 1, 3);
+            var scheduleJinglePanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 4, BackColor = Color.FromArgb(10, 29, 49), Padding = new Padding(2) };
+            for (int i = 0; i < 6; i++) scheduleJinglePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16.666666f));
+            for (int i = 0; i < 4; i++) scheduleJinglePanel.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
+            AddButtonCell(scheduleJinglePanel, "SCHEDULE", OpenSchedule, Color.FromArgb(148, 76, 12), 0, 0);
+            AddButtonCellSpan(scheduleJinglePanel, "SCHEDULE INFO", OpenScheduleInfo, Color.FromArgb(0, 132, 120), 1, 0, 2);
+            AddButtonCellSpan(scheduleJinglePanel, "CREATE PROGRAM", OpenCreateProgram, Color.FromArgb(88, 47, 150), 3, 0, 2);
+            AddButtonCell(scheduleJinglePanel, "LIVE STREAMING", OpenLiveStreaming, Color.FromArgb(126, 63, 181), 5, 0);
+            AddButtonCellSpan(scheduleJinglePanel, "MONITOR", MonitorSelectedSong, Color.FromArgb(46, 169, 223), 0, 1, 3);
+            AddButtonCellSpan(scheduleJinglePanel, "STOP MONITOR", StopMonitor, Red, 3, 1, 3);
             instantButtons = new Button[12];
-            // Twelve jingles fill the two bottom rows of panel3, six per row. Index i goes to
+            // Twelve jingles fill the two bottom rows of scheduleJinglePanel, six per row. Index i goes to
             // column i % 6 and row 2 + i / 6, so jingle 7 (i = 6) lands at column 0, row 3. Tag
             // holds the 0-based index for InstantClick and InstantMouseUp.
-            for (int i = 0; i < instantButtons.Length; i++) { var b = Btn("JINGLE " + (i + 1), InstantClick, Color.FromArgb(88, 47, 150), 90, 34); b.Dock = DockStyle.Fill; b.Margin = new Padding(2); b.Tag = i; b.MouseUp += InstantMouseUp; instantButtons[i] = b; panel3.Controls.Add(b, i % 6, 2 + i / 6); }
+            for (int i = 0; i < instantButtons.Length; i++) { var b = Btn("JINGLE " + (i + 1), InstantClick, Color.FromArgb(88, 47, 150), 90, 34); b.Dock = DockStyle.Fill; b.Margin = new Padding(2); b.Tag = i; b.MouseUp += InstantMouseUp; instantButtons[i] = b; scheduleJinglePanel.Controls.Add(b, i % 6, 2 + i / 6); }
             // libraryGrid is added before filterBar so the top-docked filter bar keeps its 56 px
             // and the grid fills below it.
             tableArea.Controls.Add(libraryGrid); tableArea.Controls.Add(filterBar);
@@ -198,10 +198,9 @@ namespace AirRadioDemo
             modeControls.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
             modeControls.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
             autoButton = ModeButton("AUTO PILOT", AutoMode, Color.FromArgb(148, 76, 12));
-            // The manual button's caption comes from StartupModeManual rather than a literal
-            // string. Columns are not in call order: auto is in column 0, commercial in 1, manual
-            // in 2 and settings in 3.
-            manualButton = ModeButton(StartupModeManual, ManualMode, Green);
+            // Columns are not in call order: auto is in column 0, commercial in 1, manual in 2 and
+            // settings in 3.
+            manualButton = ModeButton("MANUAL", ManualMode, Green);
             modeControls.Controls.Add(autoButton, 0, 0);
             modeControls.Controls.Add(manualButton, 2, 0);
             var cmdButton = ModeButton("COMMERCIAL", OpenCommercials, Color.FromArgb(148, 76, 12));
@@ -213,7 +212,7 @@ namespace AirRadioDemo
             // Caps each mode button at a quarter of the panel width minus 4 px, and never below 1
             // px. For example, a 400 px panel caps each button at 96 px. A height of 0 in
             // MaximumSize leaves the height unlimited.
-            modeControls.SizeChanged += delegate { int padding = 1, widths = Math.Max(padding, modeControls.ClientSize.Width / 4 - 4); foreach (var button in new[] { autoButton, cmdButton, manualButton, settingsButton }) button.MaximumSize = new Size(widths, 0); };
+            modeControls.SizeChanged += delegate { int width = Math.Max(1, modeControls.ClientSize.Width / 4 - 4); foreach (var button in new[] { autoButton, cmdButton, manualButton, settingsButton }) button.MaximumSize = new Size(width, 0); };
             broadcastMeter = new BroadcastSignalMeter { Dock = DockStyle.Fill, Margin = new Padding(2), MinimumSize = new Size(150, 44) };
             modeControls.Controls.Add(broadcastMeter, 0, 1);
             // The signal meter spans all four columns of the second row, under the mode buttons.
@@ -229,7 +228,7 @@ namespace AirRadioDemo
             var logos = CreateStationLogoPanel(); commands.Controls.Add(logos, 2, 0);
             // The footer spans both root columns, with commands on the left and the schedule and
             // jingle panel on the right.
-            bottom.Controls.Add(commands, 0, 0); bottom.Controls.Add(panel3, 1, 0); root.SetColumnSpan(bottom, 2); root.Controls.Add(bottom, 0, 2); bottomView = bottom;
+            bottom.Controls.Add(commands, 0, 0); bottom.Controls.Add(scheduleJinglePanel, 1, 0); root.SetColumnSpan(bottom, 2); root.Controls.Add(bottom, 0, 2); bottomView = bottom;
             skinAuxView = CreateSkinAuxiliaryView();
             skinNowPlayingView = CreateSkinNowPlayingView();
             skinBroadcastView = CreateSkinBroadcastView();

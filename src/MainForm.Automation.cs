@@ -372,7 +372,7 @@ namespace AirRadioDemo
                 bool pendingSpotBreak = ShouldWaitForPendingScheduledSpotBreak();
                 // 650 ms past the reported end while still "playing" means the track finished
                 // without advancing.
-                if (remainingMs <= -650 && (queue.Count > 0 || pendingSpotBreak))
+                if (remainingMs <= -WatchdogEndGraceMilliseconds && (queue.Count > 0 || pendingSpotBreak))
                 {
                     if (pendingSpotBreak)
                     {
@@ -393,7 +393,7 @@ namespace AirRadioDemo
                 int leadMs = advanceWithoutMix ? 0 : GetCrossfadeLeadMilliseconds();
                 if (pendingSpotBreak)
                 {
-                    if (remainingMs <= -650)
+                    if (remainingMs <= -WatchdogEndGraceMilliseconds)
                     {
                         StartPendingScheduledSpotBreakAfterTrackEnd(now);
                         return;
@@ -403,11 +403,11 @@ namespace AirRadioDemo
                 {
                     if (waitForCommercialTrackEnd)
                     {
-                        if (remainingMs <= -650) { PlayNext(false); return; }
+                        if (remainingMs <= -WatchdogEndGraceMilliseconds) { PlayNext(false); return; }
                     }
                     else if (advanceWithoutMix)
                     {
-                        if (remainingMs <= -650) { PlayNext(false); return; }
+                        if (remainingMs <= -WatchdogEndGraceMilliseconds) { PlayNext(false); return; }
                     }
                     else if (remainingMs <= leadMs) { PlayNext(false); return; }
                 }
@@ -535,7 +535,7 @@ namespace AirRadioDemo
                 monitorAudio.Stop();
                 // The broadcast player is only torn down when no broadcast is requested, so a
                 // pending go-live survives.
-                if (!broadcastRequested) { audio.SetVolume(StartupModeBroadcast, 0); audio.Stop(StartupModeBroadcast); audio.ClosePlayer(StartupModeBroadcast); }
+                if (!broadcastRequested) { audio.SetVolume("BROADCAST", 0); audio.Stop("BROADCAST"); audio.ClosePlayer("BROADCAST"); }
                 audio.ClosePlayer("A");
                 audio.ClosePlayer("B");
             }
@@ -582,11 +582,10 @@ namespace AirRadioDemo
                 if (schedule.StartDate != DateTime.MinValue && now.Date < schedule.StartDate.Date) { continue; }
                 if (schedule.EndDate != DateTime.MinValue && now.Date > schedule.EndDate.Date) { continue; }
                 if (!IsSpotActiveForDay(schedule, now.DayOfWeek)) { continue; }
-                TimeSpan tt;
+                TimeSpan timeOfDay;
                 // Schedules with an unparseable time are skipped silently.
-                if (!TimeSpan.TryParse(schedule.Time, out tt)) { continue; }
-                DateTime scheduleDate = now.Date.Add(tt);
-                DateTime trigger = scheduleDate;
+                if (!TimeSpan.TryParse(schedule.Time, out timeOfDay)) { continue; }
+                DateTime scheduleDate = now.Date.Add(timeOfDay);
                 // A spot can only be triggered within 90 seconds of its time; if the app misses
                 // that window the spot is not played that day.
                 DateTime endWindow = scheduleDate.AddSeconds(90);
@@ -595,7 +594,7 @@ namespace AirRadioDemo
                 // Both the old date-only form and the due-key form of LastQueuedDate count as
                 // already queued.
                 bool alreadyQueuedToday = string.Equals(schedule.LastQueuedDate, dateKey, StringComparison.OrdinalIgnoreCase) || string.Equals(schedule.LastQueuedDate, dueKey, StringComparison.OrdinalIgnoreCase);
-                if (now < trigger || now > endWindow || alreadyQueuedToday || queuedSpotKeys.Contains(key) || queuedSpotKeys.Contains(dueKey) || IsSpotAlreadyQueuedOrPlaying(schedule)) { continue; }
+                if (now < scheduleDate || now > endWindow || alreadyQueuedToday || queuedSpotKeys.Contains(key) || queuedSpotKeys.Contains(dueKey) || IsSpotAlreadyQueuedOrPlaying(schedule)) { continue; }
                 due.Add(schedule);
                 queuedSpotKeys.Add(key);
                 queuedSpotKeys.Add(dueKey);
