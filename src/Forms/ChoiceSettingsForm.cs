@@ -51,7 +51,7 @@ namespace AirRadioDemo.Forms
             list.SelectedIndex = Math.Max(0, Array.IndexOf(values, selected));
             Controls.Add(list);
 
-            Button save = B("SAVE", 80, Theme.AccentGreen);
+            Button save = CreateButton("SAVE", 80, Theme.AccentGreen);
             save.Click += delegate
             {
                 // SelectedItem is not null here, because an index is always set above and a
@@ -60,12 +60,12 @@ namespace AirRadioDemo.Forms
                 DialogResult = DialogResult.OK;
             };
             Controls.Add(save);
-            Button cancel = B("CANCEL", 240, Theme.PanelAlt);
+            Button cancel = CreateButton("CANCEL", 240, Theme.PanelAlt);
             cancel.Click += delegate { DialogResult = DialogResult.Cancel; };
             Controls.Add(cancel);
         }
 
-        private Button B(string text, int left, Color color)
+        private Button CreateButton(string text, int left, Color color)
         {
             return new Button
             {

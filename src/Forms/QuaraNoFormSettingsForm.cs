@@ -43,13 +43,13 @@ namespace AirRadioDemo.Forms
             list.SelectedIndex = c == "OCEAN" ? 1 : c == "SUNSET" ? 2 : c == "NEON" ? 3 : c == "FESTIVAL" ? 4 : c == "SILVER" ? 5 : c == "GOLD" ? 6 : c == "DARK" ? 7 : 0;
             Controls.Add(list);
 
-            Button load = B("LOAD STATION LOGO", 70, 275, Theme.Accent);
+            Button load = CreateButton("LOAD STATION LOGO", 70, 275, Theme.Accent);
             load.Click += delegate { if (loadLogo != null) loadLogo(this, EventArgs.Empty); };
             Controls.Add(load);
-            Button clear = B("CLEAR STATION LOGO", 270, 275, Theme.Danger);
+            Button clear = CreateButton("CLEAR STATION LOGO", 270, 275, Theme.Danger);
             clear.Click += delegate { if (clearLogo != null) clearLogo(this, EventArgs.Empty); };
             Controls.Add(clear);
-            Button apply = B("APPLY", 70, 345, Theme.AccentGreen);
+            Button apply = CreateButton("APPLY", 70, 345, Theme.AccentGreen);
             apply.Click += delegate
             {
                 // Reverse mapping from index to code. Anything other than indexes 1 to 7 gives
@@ -58,12 +58,12 @@ namespace AirRadioDemo.Forms
                 DialogResult = DialogResult.OK;
             };
             Controls.Add(apply);
-            Button cancel = B("CANCEL", 270, 345, Theme.PanelAlt);
+            Button cancel = CreateButton("CANCEL", 270, 345, Theme.PanelAlt);
             cancel.Click += delegate { DialogResult = DialogResult.Cancel; };
             Controls.Add(cancel);
         }
 
-        private Button B(string text, int left, int top, Color color)
+        private Button CreateButton(string text, int left, int top, Color color)
         {
             return new Button { Text = text, Left = left, Top = top, Width = 180, Height = 42, BackColor = color, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = Theme.SectionFont };
         }

@@ -44,11 +44,11 @@ namespace AirRadioDemo.Forms
                 ForeColor = Theme.Accent
             });
 
-            Button tracks = B("SELECTED TRACKS", 54, Theme.AccentOrange);
+            Button tracks = CreateButton("SELECTED TRACKS", 54, Theme.AccentOrange);
             tracks.Click += ChooseTracks;
             Controls.Add(tracks);
 
-            Button category = B("WHOLE CATEGORY (FOLDER)", 104, Theme.Danger);
+            Button category = CreateButton("WHOLE CATEGORY (FOLDER)", 104, Theme.Danger);
             category.Click += ChooseCategory;
             Controls.Add(category);
 
@@ -95,7 +95,7 @@ namespace AirRadioDemo.Forms
             DialogResult = DialogResult.OK;
         }
 
-        private static Button B(string text, int top, Color color)
+        private static Button CreateButton(string text, int top, Color color)
         {
             return new Button
             {
