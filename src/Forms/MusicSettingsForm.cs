@@ -28,9 +28,9 @@ namespace AirRadioDemo.Forms
                 Font = new Font("Segoe UI Semibold", 17F, FontStyle.Bold),
                 ForeColor = Theme.Accent
             });
-            Action("CLEAN MISSING", 76, Color.FromArgb(165, 78, 22), clean);
-            Action("RELINK FOLDER", 136, Color.FromArgb(88, 47, 150), relink);
-            Action("AUTO CUE SCAN", 196, Color.FromArgb(0, 132, 120), cue);
+            AddActionButton("CLEAN MISSING", 76, Color.FromArgb(165, 78, 22), clean);
+            AddActionButton("RELINK FOLDER", 136, Color.FromArgb(88, 47, 150), relink);
+            AddActionButton("AUTO CUE SCAN", 196, Color.FromArgb(0, 132, 120), cue);
             Button close = new Button
             {
                 Text = "CLOSE",
@@ -47,9 +47,9 @@ namespace AirRadioDemo.Forms
             Controls.Add(close);
         }
 
-        private void Action(string text, int top, Color color, EventHandler h)
+        private void AddActionButton(string text, int top, Color color, EventHandler handler)
         {
-            Button b = new Button
+            Button button = new Button
             {
                 Text = text,
                 Left = 38,
@@ -63,8 +63,8 @@ namespace AirRadioDemo.Forms
             };
             // Handlers receive this form as the sender, so they can parent their own dialogs to
             // it. A null handler leaves the button inert.
-            b.Click += delegate { if (h != null) h(this, EventArgs.Empty); };
-            Controls.Add(b);
+            button.Click += delegate { if (handler != null) handler(this, EventArgs.Empty); };
+            Controls.Add(button);
         }
     }
 }

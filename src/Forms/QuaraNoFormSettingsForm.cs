@@ -39,8 +39,8 @@ namespace AirRadioDemo.Forms
             list.Items.AddRange(new object[] { "ORIGINAL - QuaraNo Blue", "OCEAN - Blue / Cyan", "SUNSET - Purple / Orange", "NEON - Green / Purple Multicolor", "FESTIVAL - Blue / Pink Multicolor", "SILVER - Metallic Silver", "GOLD - Metallic Gold", "DARK - Black / Charcoal" });
             // Comparison is case-insensitive. Null or any unrecognised value selects ORIGINAL at
             // index 0.
-            string c = (current ?? "ORIGINAL").ToUpperInvariant();
-            list.SelectedIndex = c == "OCEAN" ? 1 : c == "SUNSET" ? 2 : c == "NEON" ? 3 : c == "FESTIVAL" ? 4 : c == "SILVER" ? 5 : c == "GOLD" ? 6 : c == "DARK" ? 7 : 0;
+            string code = (current ?? "ORIGINAL").ToUpperInvariant();
+            list.SelectedIndex = code == "OCEAN" ? 1 : code == "SUNSET" ? 2 : code == "NEON" ? 3 : code == "FESTIVAL" ? 4 : code == "SILVER" ? 5 : code == "GOLD" ? 6 : code == "DARK" ? 7 : 0;
             Controls.Add(list);
 
             Button load = CreateButton("LOAD STATION LOGO", 70, 275, Theme.Accent);

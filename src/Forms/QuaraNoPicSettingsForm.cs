@@ -53,10 +53,10 @@ namespace AirRadioDemo.Forms
             };
             Controls.Add(preview);
 
-            string c = (current ?? "VALMERIX").Trim().ToUpperInvariant();
+            string name = (current ?? "VALMERIX").Trim().ToUpperInvariant();
             // "PIC 1" to "PIC 3" are accepted as aliases for the three named designs. Input is
             // trimmed and upper-cased before comparison.
-            int selected = (c == "AIRFLOW PRO" || c == "PIC 1") ? 1 : (c == "AIRWAVE PRO" || c == "PIC 2") ? 2 : (c == "AIRCAST PRO" || c == "PIC 3") ? 3 : 0;
+            int selected = (name == "AIRFLOW PRO" || name == "PIC 1") ? 1 : (name == "AIRWAVE PRO" || name == "PIC 2") ? 2 : (name == "AIRCAST PRO" || name == "PIC 3") ? 3 : 0;
             // The handler is attached before setting the index. Changing from -1 to the selected
             // index raises the event, which loads the first preview.
             list.SelectedIndexChanged += delegate { LoadPreview(); };
