@@ -419,8 +419,8 @@ namespace AirRadioDemo.Forms
         private static string NearestQuarter(DateTime value)
         {
             // Integer division rounds down to the quarter, so 10:44 becomes "10:30".
-            int m = (value.Minute / 15) * 15;
-            return value.Hour.ToString("00") + ":" + m.ToString("00");
+            int minute = (value.Minute / 15) * 15;
+            return value.Hour.ToString("00") + ":" + minute.ToString("00");
         }
 
         private static TimeSpan ParseDuration(string duration)
@@ -463,19 +463,19 @@ namespace AirRadioDemo.Forms
         private static string DaysText(SpotScheduleItem schedule)
         {
             if (schedule == null || string.IsNullOrWhiteSpace(schedule.DaysOfWeek)) return "ALL WEEK";
-            var eng = new List<string>();
+            var dayNames = new List<string>();
             // Days are numbers that follow the DayOfWeek enum, where 0 is Sunday and 6 is
             // Saturday. Entries outside 0..6 or that are not numbers are skipped silently.
             var parts = schedule.DaysOfWeek.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var part in parts)
             {
                 int day;
-                if (int.TryParse(part.Trim(), out day) && day >= 0 && day <= 6) eng.Add(DayShortName((DayOfWeek)day));
+                if (int.TryParse(part.Trim(), out day) && day >= 0 && day <= 6) dayNames.Add(DayShortName((DayOfWeek)day));
             }
             // Duplicates are not removed, so seven entries in total show "ALL WEEK" even if some
             // days repeat. For example, "1,1,2,2,3,3,4" counts as 7.
-            if (eng.Count == 0 || eng.Count >= WeekDays.Length) return "ALL WEEK";
-            return string.Join(", ", eng.ToArray());
+            if (dayNames.Count == 0 || dayNames.Count >= WeekDays.Length) return "ALL WEEK";
+            return string.Join(", ", dayNames.ToArray());
         }
 
         private static readonly DayOfWeek[] WeekDays = new[]

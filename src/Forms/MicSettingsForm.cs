@@ -59,7 +59,7 @@ namespace AirRadioDemo.Forms
                 BackColor = Theme.PanelAlt,
                 ForeColor = Theme.Text
             };
-            foreach (MicDeviceInfo d in devices) device.Items.Add(d);
+            foreach (MicDeviceInfo info in devices) device.Items.Add(info);
             Controls.Add(device);
             // The placeholder is a plain string, not a MicDeviceInfo. Saving with it selected
             // stores device number -1 and an empty name.
@@ -111,12 +111,12 @@ namespace AirRadioDemo.Forms
 
         private void Save(object sender, EventArgs e)
         {
-            MicDeviceInfo d = device.SelectedItem as MicDeviceInfo;
+            MicDeviceInfo chosen = device.SelectedItem as MicDeviceInfo;
             // Start from the clone of the initial settings so that any fields this form does not
             // show keep their values.
             Settings = initial.Clone();
-            Settings.DeviceNumber = d == null ? -1 : d.DeviceNumber;
-            Settings.DeviceName = d == null ? string.Empty : d.Name;
+            Settings.DeviceNumber = chosen == null ? -1 : chosen.DeviceNumber;
+            Settings.DeviceName = chosen == null ? string.Empty : chosen.Name;
             Settings.DuckingDb = (float)ducking.Value;
             Settings.ThresholdDb = (float)threshold.Value;
             Settings.AttackMs = (int)attack.Value;
@@ -137,7 +137,7 @@ namespace AirRadioDemo.Forms
         /// </summary>
         private NumericUpDown Number(int left, int top, int min, int max, int step, float value)
         {
-            NumericUpDown nud = new NumericUpDown
+            NumericUpDown box = new NumericUpDown
             {
                 Left = left,
                 Top = top,
@@ -148,8 +148,8 @@ namespace AirRadioDemo.Forms
                 Value = Math.Max(min, Math.Min(max, (decimal)value)),
                 DecimalPlaces = 0
             };
-            Controls.Add(nud);
-            return nud;
+            Controls.Add(box);
+            return box;
         }
 
         private Button Button(string text, int left, int top, Color color)

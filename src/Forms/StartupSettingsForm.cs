@@ -38,8 +38,8 @@ namespace AirRadioDemo.Forms
             EventHandler lufs, EventHandler backup, EventHandler recovery, EventHandler eventLog,
             EventHandler encoder, EventHandler processor, EventHandler autoCueAll, EventHandler autoCueTrack)
         {
-            SelectedMode = Mode(mode);
-            SelectedAutoCueMode = Cue(cue);
+            SelectedMode = ModeName(mode);
+            SelectedAutoCueMode = CueModeName(cue);
             SelectedButtonLanguage = UiLanguageService.NormalizeLanguage(language);
             SelectedTheme = ThemeName(theme);
             SelectedPic = PicName(pic);
@@ -136,14 +136,14 @@ namespace AirRadioDemo.Forms
             UiLanguageService.ApplyButtons(this);
         }
 
-        private Button AddMenuTile(TableLayoutPanel g, string title, string sub, int col, int row, EventHandler click, Color color)
+        private Button AddMenuTile(TableLayoutPanel grid, string title, string sub, int col, int row, EventHandler click, Color color)
         {
-            var b = new Button { Text = title + Environment.NewLine + sub, Dock = DockStyle.Fill,
+            var tile = new Button { Text = title + Environment.NewLine + sub, Dock = DockStyle.Fill,
                 Margin = new Padding(7), BackColor = color, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
                 Font = new Font("Segoe UI Semibold", 9.5F, FontStyle.Bold) };
-            b.Click += click;
-            g.Controls.Add(b, col, row);
-            return b;
+            tile.Click += click;
+            grid.Controls.Add(tile, col, row);
+            return tile;
         }
 
         private Button CreateBottomButton(string text, int left, Color color)
@@ -178,7 +178,7 @@ namespace AirRadioDemo.Forms
             string[] choices = ProductBrand.IsMusicOnly ? new[] { "AUTO", "MANUAL" }
                 : new[] { "AUTO", "MANUAL", "BROADCAST" };
             using (var dlg = new ChoiceSettingsForm("START AS", "Choose how QuaraNo starts", choices, SelectedMode))
-                if (dlg.ShowDialog(this) == DialogResult.OK) SelectedMode = Mode(dlg.SelectedValue);
+                if (dlg.ShowDialog(this) == DialogResult.OK) SelectedMode = ModeName(dlg.SelectedValue);
         }
 
         private void OpenPlayMode(object s, EventArgs e)
@@ -251,7 +251,7 @@ namespace AirRadioDemo.Forms
                 }
         }
 
-        private static string Mode(string v)
+        private static string ModeName(string v)
         {
             v = (v ?? "AUTO").Trim().ToUpperInvariant();
             // Null, blank or unknown values become AUTO, and matching ignores case and surrounding
@@ -259,7 +259,7 @@ namespace AirRadioDemo.Forms
             return v == "MANUAL" || v == "BROADCAST" ? v : "AUTO";
         }
 
-        private static string Cue(string v)
+        private static string CueModeName(string v)
         {
             // Spaces become underscores before the check, but any value other than OFF still
             // collapses to AUTO.
