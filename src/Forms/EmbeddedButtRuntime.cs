@@ -232,7 +232,7 @@ namespace AirRadioDemo.Forms
         {
             // Writes "type = 1" whenever EncoderType is not "SHOUTCAST". Mount and usr are filled
             // only in that case.
-            bool shoutCast = !string.Equals(settings.EncoderType, "SHOUTCAST", StringComparison.OrdinalIgnoreCase);
+            bool icecast = !string.Equals(settings.EncoderType, "SHOUTCAST", StringComparison.OrdinalIgnoreCase);
             string mount = Clean(settings.EncoderMount);
             // An empty or missing mount, including one made only of line breaks, falls back to
             // "/stream".
@@ -269,14 +269,14 @@ namespace AirRadioDemo.Forms
             text.AppendLine("address = " + Clean(settings.EncoderHost));
             text.AppendLine("port = " + settings.EncoderPort);
             text.AppendLine("password = " + Clean(settings.EncoderPassword));
-            text.AppendLine("type = " + (shoutCast ? "1" : "0"));
+            text.AppendLine("type = " + (icecast ? "1" : "0"));
             text.AppendLine("tls = 0");
             text.AppendLine("custom_listener_url = ");
             text.AppendLine("custom_listener_mount = ");
             text.AppendLine("cert_hash = ");
-            text.AppendLine("mount = " + (shoutCast ? mount : "(none)"));
+            text.AppendLine("mount = " + (icecast ? mount : "(none)"));
             // A blank user falls back to "source".
-            text.AppendLine("usr = " + (shoutCast ? Clean(string.IsNullOrWhiteSpace(settings.EncoderUser) ? "source" : settings.EncoderUser) : "(none)"));
+            text.AppendLine("usr = " + (icecast ? Clean(string.IsNullOrWhiteSpace(settings.EncoderUser) ? "source" : settings.EncoderUser) : "(none)"));
             text.AppendLine("protocol = 0");
             return text.ToString();
         }
