@@ -69,7 +69,7 @@ namespace AirRadioDemo.Forms
             Controls.Add(layout);
 
             // Library column: category filter, search, songs, ADD.
-            FlowLayoutPanel filterBar = Bar();
+            FlowLayoutPanel filterBar = CreateBar();
             filterBar.Controls.Add(CreateLabel("CATEGORY", 80));
             CategoryBox = new ComboBox { Width = 150, DropDownStyle = ComboBoxStyle.DropDownList };
             CategoryBox.Items.Add(AllCategories);
@@ -95,14 +95,14 @@ namespace AirRadioDemo.Forms
             songGrid.CellDoubleClick += (sender, e) => { if (e.RowIndex >= 0) AddSelectedClick(sender, e); };
             layout.Controls.Add(songGrid, 0, 1);
 
-            FlowLayoutPanel libraryButtons = Bar();
+            FlowLayoutPanel libraryButtons = CreateBar();
             Button add = CreateButton("ADD >", Theme.AccentGreen, 110);
             add.Click += AddSelectedClick;
             libraryButtons.Controls.Add(add);
             layout.Controls.Add(libraryButtons, 0, 2);
 
             // Middle column: the list being built.
-            FlowLayoutPanel nameBar = Bar();
+            FlowLayoutPanel nameBar = CreateBar();
             nameBar.Controls.Add(CreateLabel("NAME", 50));
             NameBox = new TextBox { Width = 200 };
             nameBar.Controls.Add(NameBox);
@@ -111,7 +111,7 @@ namespace AirRadioDemo.Forms
             trackList = CreateList();
             layout.Controls.Add(trackList, 1, 1);
 
-            FlowLayoutPanel trackButtons = Bar();
+            FlowLayoutPanel trackButtons = CreateBar();
             Button removeTrack = CreateButton("REMOVE", Theme.Danger, 90);
             removeTrack.Click += RemoveTrackClick;
             trackButtons.Controls.Add(removeTrack);
@@ -129,7 +129,7 @@ namespace AirRadioDemo.Forms
             right.RowStyles.Add(new RowStyle(SizeType.Percent, 45F));
             listBox = CreateList();
             right.Controls.Add(listBox, 0, 0);
-            FlowLayoutPanel listButtons = Bar();
+            FlowLayoutPanel listButtons = CreateBar();
             Button deleteList = CreateButton("DELETE", Theme.Danger, 90);
             deleteList.Click += DeleteListClick;
             listButtons.Controls.Add(deleteList);
@@ -142,7 +142,7 @@ namespace AirRadioDemo.Forms
             right.Controls.Add(scheduleBox, 0, 3);
             layout.Controls.Add(right, 2, 1);
 
-            FlowLayoutPanel scheduleButtons = Bar();
+            FlowLayoutPanel scheduleButtons = CreateBar();
             Button removeSchedule = CreateButton("REMOVE TIME", Theme.Danger, 120);
             removeSchedule.Click += RemoveScheduleClick;
             scheduleButtons.Controls.Add(removeSchedule);
@@ -401,7 +401,7 @@ namespace AirRadioDemo.Forms
             }
         }
 
-        private static FlowLayoutPanel Bar()
+        private static FlowLayoutPanel CreateBar()
         {
             return new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = Theme.Panel, Padding = new Padding(4, 6, 4, 4), Margin = new Padding(0, 0, 6, 0) };
         }
