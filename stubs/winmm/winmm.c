@@ -76,6 +76,7 @@ static uint32_t device_volume = 0xFFFFFFFF;   /* waveOutSetVolume on a device id
 static void *(*p_get_root_domain)(void), *(*p_get_corlib)(void), *(*p_class_from_name)(void *, const char *, const char *);
 static void *(*p_get_method)(void *, const char *, int), *(*p_invoke)(void *, void *, void **, void **);
 static void *(*p_thread_attach)(void *); static void (*p_thread_detach)(void *);
+static int (*p_shutting_down)(void);
 static void *set_event_method;
 static pthread_once_t mono_once = PTHREAD_ONCE_INIT;
 
@@ -88,12 +89,15 @@ static void mono_lookup(void)
     p_invoke = (void *(*)(void *, void *, void **, void **))dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
     p_thread_attach = (void *(*)(void *))dlsym(RTLD_DEFAULT, "mono_thread_attach");
     p_thread_detach = (void (*)(void *))dlsym(RTLD_DEFAULT, "mono_thread_detach");
+    p_shutting_down = (int (*)(void))dlsym(RTLD_DEFAULT, "mono_runtime_is_shutting_down");
 }
 
-/* Runs fn(arg) on this native thread, attached to Mono only for the call. */
+/* Runs fn(arg) on this native thread, attached to Mono only for the call. Once Mono is shutting
+ * down the call is skipped, as an attach then never returns. */
 static void attached_call(void (*fn)(void *), void *arg)
 {
     pthread_once(&mono_once, mono_lookup);
+    if (p_shutting_down && p_shutting_down()) return;
     void *thread = NULL;
     if (p_thread_attach && p_thread_detach && p_get_root_domain) thread = p_thread_attach(p_get_root_domain());
     fn(arg);
@@ -119,11 +123,14 @@ static void call_function(void *arg)
     ((WAVECALLBACK)c->d->callback)(c->d, c->msg, c->d->instance, (uintptr_t)c->hdr, 0);
 }
 
-/* Called by the device thread with d->lock held; the lock is dropped around a function call. */
+/* Called by the device thread with d->lock held; the lock is dropped around each call into Mono,
+ * so a caller of the other wave functions never waits on a thread that is inside the runtime. */
 static void notify_from_thread(DEVICE *d, uint32_t msg, WAVEHDR *hdr)
 {
     if (d->callback_type == CALLBACK_EVENT && d->callback) {
+        pthread_mutex_unlock(&d->lock);
         attached_call(set_event, (void *)d->callback);
+        pthread_mutex_lock(&d->lock);
     } else if (d->callback_type == CALLBACK_FUNCTION && d->callback) {
         CALL c = { d, msg, hdr };
         pthread_mutex_unlock(&d->lock);
