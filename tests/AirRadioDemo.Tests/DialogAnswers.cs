@@ -8,13 +8,14 @@ namespace AirRadioDemo.Tests
     /// <summary>
     /// Answers the dialogs a handler opens, in order, from a timer that ticks inside their modal
     /// loops. Each answer acts on the newest open dialog or message box once it is not the one
-    /// answered last; a dialog left unanswered for 5 s is cancelled so a test cannot hang.
+    /// answered last; a dialog left unanswered for 5 s, or still open 30 s after its answer, is
+    /// cancelled so a test cannot hang.
     /// </summary>
     internal sealed class DialogAnswers : IDisposable
     {
         public readonly Queue<Action<Form>> Pending = new Queue<Action<Form>>();
         private readonly Timer timer = new Timer { Interval = 100 };
-        private Form lastAnswered;
+        private Form lastAnswered, watched;
         private int idleTicks;
 
         public DialogAnswers()
@@ -30,10 +31,11 @@ namespace AirRadioDemo.Tests
         private void Tick(object sender, EventArgs e)
         {
             Form top = Application.OpenForms.Cast<Form>().LastOrDefault(open => !(open is MainForm) && (open.Modal || open.GetType().Name == "MessageBoxForm") && open.Visible && !open.IsDisposed);
-            if (top == null || top == lastAnswered) { idleTicks = 0; return; }
-            if (Pending.Count == 0)
+            if (top != watched) { watched = top; idleTicks = 0; }
+            if (top == null) return;
+            if (top == lastAnswered || Pending.Count == 0)
             {
-                if (++idleTicks > 50) top.DialogResult = DialogResult.Cancel;
+                if (++idleTicks > (top == lastAnswered ? 300 : 50)) top.DialogResult = DialogResult.Cancel;
                 return;
             }
             idleTicks = 0;

@@ -74,7 +74,17 @@ namespace AirRadioDemo.Tests
 
         private static Action<Form> PickFile(string path)
         {
-            return dialog => { All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path; Press("Open")(dialog); };
+            return dialog =>
+            {
+                // The folder is opened first: Mono's dialog starts in the folder it last showed, or
+                // on its Desktop where that folder is gone, and refuses a file while it shows a
+                // folder that does not exist.
+                ComboBox name = All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown);
+                name.Text = Path.GetDirectoryName(path);
+                Press("Open")(dialog);
+                name.Text = path;
+                Press("Open")(dialog);
+            };
         }
 
         private static void Pump(Func<bool> done)
