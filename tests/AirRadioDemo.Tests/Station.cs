@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 
 namespace AirRadioDemo.Tests
 {
@@ -29,6 +30,16 @@ namespace AirRadioDemo.Tests
         public static MainForm Start()
         {
             ClearState();
+            // Mono's WindowsFormsSynchronizationContext posts through one control, made on the
+            // thread of the first control; xunit may run a later test class on another pool thread,
+            // where a BackgroundWorker's results would then never arrive, so it is made anew here.
+            FieldInfo poster = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Members);
+            if (((Control)poster.GetValue(null)).InvokeRequired)
+            {
+                Control control = new Control();
+                control.CreateControl();
+                poster.SetValue(null, control);
+            }
             return new MainForm();
         }
 
